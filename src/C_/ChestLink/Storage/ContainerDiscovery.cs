@@ -66,7 +66,7 @@ namespace ChestLink.Storage
                     }
                 }
 
-                candidates.Add(new StorageSource(container, dist));
+                candidates.Add(new StorageSource(container, dist, false));
             }
 
             // Deterministic nearest-first selection with a stable ZDO-ID

@@ -1,4 +1,3 @@
-using ChestLink.Network;
 using ChestLink.Storage;
 using System;
 using BepInEx;

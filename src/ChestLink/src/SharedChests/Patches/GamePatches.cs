@@ -1,0 +1,27 @@
+using ChestLink.Networking;
+using HarmonyLib;
+
+namespace ChestLink.SharedChests.Patches;
+
+[HarmonyPatch]
+public static class GamePatches
+{
+    // Records the request as pending and sends it to the chest's owner.
+    public static void InvokeRPC(ZNetView netView, string rpc, Request request)
+    {
+        request.Chest = netView.GetComponent<Container>();
+        PackageHandler.Add(request);
+        ChestLinkTransactions.BeginSharedEvidence(request.EvidenceId, request.Chest, true);
+        var package = new ZPackage();
+        package.Write(request.RequestID);
+        request.Write(package);
+        netView.InvokeRPC(rpc, package);
+    }
+
+    [HarmonyPatch(typeof(Humanoid), "Awake")]
+    [HarmonyPostfix]
+    private static void AttachHumanoidExtend(Humanoid __instance)
+    {
+        __instance.gameObject.AddComponent<HumanoidExtend>();
+    }
+}

@@ -1,0 +1,290 @@
+// Stand-in for Valheim's network and world-data classes (assembly_valheim, global namespace) for a
+// world run in one process: ZPackage (a real binary buffer), ZDOID/ZDO/ZDOMan holding each object's
+// data with owner and data revision, ZNet (server, player count and world set by the host),
+// ZNetView/ZNetScene tying objects to their ZDO, ZRoutedRpc and ZNetView RPCs delivered to the
+// handlers registered on the target, ZoneSystem and ZInput. Only members the mod calls.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+
+public static class StringExtensionMethods
+{
+    // Deterministic string hash, as Valheim's ZDO keys use.
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            int h1 = 5381, h2 = h1;
+            for (int i = 0; i < str.Length && str[i] != '\0'; i += 2)
+            {
+                h1 = ((h1 << 5) + h1) ^ str[i];
+                if (i == str.Length - 1 || str[i + 1] == '\0') break;
+                h2 = ((h2 << 5) + h2) ^ str[i + 1];
+            }
+            return h1 + h2 * 1566083941;
+        }
+    }
+}
+
+public struct Vector2i : IEquatable<Vector2i>
+{
+    public int x, y;
+    public static readonly Vector2i zero = new(0, 0);
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public static bool operator ==(Vector2i a, Vector2i b) => a.x == b.x && a.y == b.y;
+    public static bool operator !=(Vector2i a, Vector2i b) => !(a == b);
+    public bool Equals(Vector2i o) => this == o;
+    public override bool Equals(object o) => o is Vector2i v && this == v;
+    public override int GetHashCode() => HashCode.Combine(x, y);
+    public override string ToString() => $"({x}, {y})";
+}
+
+public sealed class ZPackage
+{
+    MemoryStream _stream = new();
+    BinaryWriter _writer;
+    BinaryReader _reader;
+    public ZPackage() { _writer = new BinaryWriter(_stream); _reader = new BinaryReader(_stream); }
+    public ZPackage(byte[] data) : this() { _writer.Write(data); _stream.Position = 0; }
+    public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
+    public byte[] GetArray() { _writer.Flush(); return _stream.ToArray(); }
+    public string GetBase64() => Convert.ToBase64String(GetArray());
+    public int Size() => (int)_stream.Length;
+    public void SetPos(int pos) => _stream.Position = pos;
+    public void Write(int v) => _writer.Write(v);
+    public void Write(uint v) => _writer.Write(v);
+    public void Write(long v) => _writer.Write(v);
+    public void Write(float v) => _writer.Write(v);
+    public void Write(bool v) => _writer.Write(v);
+    public void Write(string v) => _writer.Write(v ?? "");
+    public void Write(byte[] v) { _writer.Write(v.Length); _writer.Write(v); }
+    public void Write(ZPackage p) => Write(p.GetArray());
+    public void Write(ZDOID id) { _writer.Write(id.UserID); _writer.Write(id.ID); }
+    public void Write(Vector2i v) { _writer.Write(v.x); _writer.Write(v.y); }
+    public void Write(Vector3 v) { _writer.Write(v.x); _writer.Write(v.y); _writer.Write(v.z); }
+    public int ReadInt() => _reader.ReadInt32();
+    public uint ReadUInt() => _reader.ReadUInt32();
+    public long ReadLong() => _reader.ReadInt64();
+    public float ReadSingle() => _reader.ReadSingle();
+    public bool ReadBool() => _reader.ReadBoolean();
+    public string ReadString() => _reader.ReadString();
+    public byte[] ReadByteArray() => _reader.ReadBytes(_reader.ReadInt32());
+    public ZPackage ReadPackage() => new(ReadByteArray());
+    public ZDOID ReadZDOID() => new(_reader.ReadInt64(), _reader.ReadUInt32());
+    public Vector2i ReadVector2i() => new(_reader.ReadInt32(), _reader.ReadInt32());
+    public Vector3 ReadVector3() => new(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
+}
+
+public readonly struct ZDOID : IEquatable<ZDOID>
+{
+    public static readonly ZDOID None = new(0, 0);
+    public long UserID { get; }
+    public uint ID { get; }
+    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
+    public bool IsNone() => UserID == 0 && ID == 0;
+    public static bool operator ==(ZDOID a, ZDOID b) => a.UserID == b.UserID && a.ID == b.ID;
+    public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
+    public bool Equals(ZDOID o) => this == o;
+    public override bool Equals(object o) => o is ZDOID z && this == z;
+    public override int GetHashCode() => HashCode.Combine(UserID, ID);
+    public override string ToString() => UserID + ":" + ID;
+}
+
+public static class ZDOVars
+{
+    public static readonly int s_items = "items".GetStableHashCode();
+    public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
+}
+
+// An object's networked data: typed values by key hash, owner peer and a data revision that
+// grows with each change.
+public sealed class ZDO
+{
+    public ZDOID m_uid;
+    long _owner;
+    readonly Dictionary<int, object> _values = new();
+    public uint DataRevision { get; private set; }
+    public uint OwnerRevision { get; private set; }
+    public int m_prefab;
+    public Vector3 m_position;
+    internal ZDO(ZDOID id, Vector3 position) { m_uid = id; m_position = position; }
+    public long GetOwner() => _owner;
+    public bool HasOwner() => _owner != 0;
+    public bool IsOwner() => _owner != 0 && _owner == ZDOMan.GetSessionID();
+    public void SetOwner(long uid) { if (_owner == uid) return; _owner = uid; OwnerRevision++; }
+    public Vector3 GetPosition() => m_position;
+    public void SetPosition(Vector3 p) => m_position = p;
+    public int GetPrefab() => m_prefab;
+    void SetValue(int key, object value)
+    {
+        if (_values.TryGetValue(key, out var old) && (Equals(old, value) || old is byte[] a && value is byte[] b && a.SequenceEqual(b))) return;
+        _values[key] = value; DataRevision++;
+    }
+    T GetValue<T>(int key, T def) => _values.TryGetValue(key, out var v) && v is T t ? t : def;
+    public void Set(int key, byte[] value) => SetValue(key, value?.ToArray());
+    public void Set(int key, string value) => SetValue(key, value);
+    public void Set(int key, int value) => SetValue(key, value);
+    public void Set(int key, long value) => SetValue(key, value);
+    public void Set(int key, float value) => SetValue(key, value);
+    public void Set(int key, bool value) => SetValue(key, value);
+    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
+    public byte[] GetByteArray(int key, byte[] def = null) => GetValue(key, def);
+    public byte[] GetByteArray(string name, byte[] def = null) => GetByteArray(name.GetStableHashCode(), def);
+    public string GetString(int key, string def = "") => GetValue(key, def);
+    public string GetString(string name, string def = "") => GetString(name.GetStableHashCode(), def);
+    public int GetInt(int key, int def = 0) => GetValue(key, def);
+    public int GetInt(string name, int def = 0) => GetInt(name.GetStableHashCode(), def);
+    public long GetLong(int key, long def = 0) => GetValue(key, def);
+    public long GetLong(string name, long def = 0) => GetLong(name.GetStableHashCode(), def);
+    public float GetFloat(int key, float def = 0) => GetValue(key, def);
+    public float GetFloat(string name, float def = 0) => GetFloat(name.GetStableHashCode(), def);
+    public bool GetBool(int key, bool def = false) => GetValue(key, def);
+    public bool GetBool(string name, bool def = false) => GetBool(name.GetStableHashCode(), def);
+}
+
+public sealed class ZDOMan
+{
+    public static ZDOMan instance { get; private set; }
+    static long s_sessionID;
+    uint _nextId = 1;
+    readonly Dictionary<ZDOID, ZDO> _objects = new();
+    public ZDOMan(long sessionID) { instance = this; s_sessionID = sessionID; }
+    public static long GetSessionID() => s_sessionID;
+    public ZDO CreateNewZDO(Vector3 position)
+    {
+        var zdo = new ZDO(new ZDOID(s_sessionID, _nextId++), position); zdo.SetOwner(s_sessionID);
+        _objects[zdo.m_uid] = zdo; return zdo;
+    }
+    public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : _objects.TryGetValue(id, out var z) ? z : null;
+    public IEnumerable<ZDO> GetAllZDOs() => _objects.Values;
+    // One process holds the whole world, so every peer already sees the data.
+    public void ForceSendZDO(long peerID, ZDOID id) { }
+    public void Shutdown() { if (instance == this) instance = null; }
+}
+
+public sealed class ZNetPeer
+{
+    public long m_uid;
+    public ZDOID m_characterID = ZDOID.None;
+    public string m_playerName = "";
+    public bool m_ready;
+    public bool IsReady() => m_ready;
+}
+
+public sealed class World
+{
+    public string m_name;
+    public long m_uid;
+    public World(string name, long uid) { m_name = name; m_uid = uid; }
+}
+
+public sealed class ZNet : MonoBehaviour
+{
+    public static ZNet instance { get; private set; }
+    public List<ZNetPeer> m_peers = new();
+    public bool m_isServer = true;
+    public bool m_isDedicated;
+    public int m_nrOfPlayers = 1;
+    public World m_world;
+    void Awake() { instance = this; }
+    void OnDestroy() { if (instance == this) instance = null; }
+    public bool IsServer() => m_isServer;
+    public bool IsDedicated() => m_isDedicated;
+    public int GetNrOfPlayers() => m_nrOfPlayers;
+    public World GetWorld() => m_world;
+    public long GetWorldUID() => m_world?.m_uid ?? 0;
+    public bool HasPeer(long uid) => m_peers.Any(p => p.m_uid == uid);
+}
+
+public sealed class ZRoutedRpc
+{
+    public static ZRoutedRpc instance { get; private set; }
+    public long m_id;
+    readonly long _server;
+    readonly Dictionary<int, Action<long, object[]>> _functions = new();
+    public ZRoutedRpc(long id, long serverPeerID) { instance = this; m_id = id; _server = serverPeerID; }
+    public long GetServerPeerID() => _server;
+    public void Register(string name, Action<long> f) => _functions[name.GetStableHashCode()] = (s, a) => f(s);
+    public void Register<T>(string name, Action<long, T> f) => _functions[name.GetStableHashCode()] = (s, a) => f(s, (T)a[0]);
+    public void InvokeRoutedRPC(long target, string method, params object[] parameters)
+    {
+        if (target == m_id || target == 0 && _functions.ContainsKey(method.GetStableHashCode()))
+            if (_functions.TryGetValue(method.GetStableHashCode(), out var f)) f(m_id, parameters);
+    }
+    public void Shutdown() { if (instance == this) instance = null; }
+}
+
+public sealed class ZNetView : MonoBehaviour
+{
+    ZDO m_zdo;
+    readonly Dictionary<int, Delegate> _rpcs = new();
+    public ZDO GetZDO() => m_zdo;
+    public bool IsValid() => m_zdo != null;
+    public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
+    public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
+    public void ClaimOwnership() { if (m_zdo != null && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
+    public string GetPrefabName() => gameObject.name.Replace("(Clone)", "");
+    void Awake()
+    {
+        if (ZDOMan.instance == null) return;
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
+        m_zdo.m_prefab = GetPrefabName().GetStableHashCode();
+        ZNetScene.instance?.AddInstance(m_zdo, this);
+    }
+    void OnDestroy() { if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo); }
+    public void Register(string name, Action<long> f) => _rpcs[name.GetStableHashCode()] = f;
+    public void Register<T>(string name, Action<long, T> f) => _rpcs[name.GetStableHashCode()] = f;
+    public void Register<T, U>(string name, Action<long, T, U> f) => _rpcs[name.GetStableHashCode()] = f;
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => _rpcs[name.GetStableHashCode()] = f;
+    // Sends to the owner of the object.
+    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo.GetOwner(), method, parameters);
+    // Every peer of this process shares the object, so the call reaches its handler here.
+    public void InvokeRPC(long targetID, string method, params object[] parameters)
+    {
+        if (m_zdo == null || !_rpcs.TryGetValue(method.GetStableHashCode(), out var f)) return;
+        long sender = ZDOMan.GetSessionID();
+        f.DynamicInvoke(new object[] { sender }.Concat(parameters).ToArray());
+    }
+}
+
+public sealed class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance { get; private set; }
+    readonly Dictionary<ZDO, ZNetView> _instances = new();
+    void Awake() { instance = this; }
+    void OnDestroy() { if (instance == this) instance = null; }
+    internal void AddInstance(ZDO zdo, ZNetView view) => _instances[zdo] = view;
+    internal void RemoveInstance(ZDO zdo) => _instances.Remove(zdo);
+    public ZNetView FindInstance(ZDO zdo) => zdo != null && _instances.TryGetValue(zdo, out var v) && v != null ? v : null;
+    public bool IsAreaReady(Vector3 point) => true;
+}
+
+public sealed class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance { get; private set; }
+    void Awake() { instance = this; }
+    void OnDestroy() { if (instance == this) instance = null; }
+    readonly HashSet<GlobalKeys> m_globalKeys = new();
+    public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
+    // Dungeon interiors stand high above the world, as in the game.
+    public bool IsInsideDungeon(Vector3 p) => Character.InInterior(p);
+}
+
+public enum GlobalKeys { TeleportAll, NoMap, NoPortals }
+
+public sealed class ZInput
+{
+    public static ZInput instance { get; set; }
+    public static event Action OnResetButtons;
+    public static void ResetAllButtonStates() => OnResetButtons?.Invoke();
+    public static bool GetButton(string name) => false;
+}
