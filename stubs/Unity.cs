@@ -168,8 +168,8 @@ namespace UnityEngine
         {
             if (m_destroyed) return;
             foreach (var child in m_transform.m_children.ToList()) child.gameObject.OnDestroyed();
-            foreach (var c in m_components.ToList()) if (!c.m_destroyed) c.OnDestroyed();
-            m_destroyed = true; All.Remove(this);
+            foreach (var c in m_components.ToList()) if (!c.m_destroyed && c != m_transform) c.OnDestroyed();
+            m_destroyed = true; m_transform.m_destroyed = true; All.Remove(this);
             if (m_transform.m_parent != null) m_transform.m_parent.m_children.Remove(m_transform);
         }
     }
@@ -349,6 +349,18 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
+    }
+
+    namespace SceneManagement
+    {
+        public struct Scene
+        {
+            public GameObject[] GetRootGameObjects() => GameObject.All.Where(g => g.transform.parent == null).ToArray();
+        }
+        public static class SceneManager
+        {
+            public static Scene GetActiveScene() => default;
+        }
     }
 
     public static class Application

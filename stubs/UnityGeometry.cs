@@ -243,7 +243,7 @@ namespace UnityEngine
             float x0 = p.x + r.xMin * s.x, x1 = p.x + r.xMax * s.x, y0 = p.y + r.yMin * s.y, y1 = p.y + r.yMax * s.y;
             corners[0] = new Vector3(x0, y0, 0); corners[1] = new Vector3(x0, y1, 0); corners[2] = new Vector3(x1, y1, 0); corners[3] = new Vector3(x1, y0, 0);
         }
-        internal Rect ScreenRect { get { var c = new Vector3[4]; GetWorldCorners(c); return new Rect(c[0].x, c[0].y, c[2].x - c[0].x, c[2].y - c[0].y); } }
+        public Rect ScreenRect { get { var c = new Vector3[4]; GetWorldCorners(c); return new Rect(c[0].x, c[0].y, c[2].x - c[0].x, c[2].y - c[0].y); } }
     }
 
     public sealed class Canvas : Behaviour

@@ -106,7 +106,7 @@ public class InventoryGrid : MonoBehaviour
                 var go = Instantiate(m_elementPrefab, m_gridRoot);
                 go.SetActive(true);
                 var rt = (RectTransform)go.transform;
-                rt.anchorMin = rt.anchorMax = new Vector2(0, 1); rt.pivot = new Vector2(0, 1);
+                rt.anchorMin = rt.anchorMax = new Vector2(0, 1);
                 rt.anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
                 var e = go.GetComponent<InventoryElement>(); e.m_pos = new Vector2i(x, y);
                 var input = go.GetComponentInChildren<UIInputHandler>(true);
@@ -305,24 +305,24 @@ public class InventoryGui : MonoBehaviour
     void BuildScreen()
     {
         m_inventoryRoot = Rect("root", transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
-        m_player = Rect("Player", m_inventoryRoot, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(0, 120), new Vector2(600, 330));
-        m_player.pivot = new Vector2(0.5f, 0);
+        m_player = Rect("Player", m_inventoryRoot, new Vector2(0.5f, 1), new Vector2(0.5f, 1), new Vector2(0, -40), new Vector2(600, 330));
+        m_player.pivot = new Vector2(0.5f, 1);
         m_player.gameObject.AddComponent<Image>();
         m_playerGrid = Grid("PlayerGrid", m_player);
-        m_container = Rect("Container", m_inventoryRoot, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(0, 480), new Vector2(600, 420));
-        m_container.pivot = new Vector2(0.5f, 0);
+        m_container = Rect("Container", m_inventoryRoot, new Vector2(0.5f, 1), new Vector2(0.5f, 1), new Vector2(0, -400), new Vector2(600, 330));
+        m_container.pivot = new Vector2(0.5f, 1);
         m_container.gameObject.AddComponent<Image>();
         m_containerGrid = Grid("ContainerGrid", m_container);
-        m_containerName = Text("container_name", m_container, new Vector2(0, -10), "");
-        m_takeAllButton = ButtonAt("TakeAll", m_container, new Vector2(-150, 30), "Take All");
-        m_stackAllButton = ButtonAt("StackAll", m_container, new Vector2(150, 30), "Place stacks");
+        m_containerName = Text("container_name", m_container, new Vector2(-90, -6), "");
+        m_takeAllButton = ButtonAt("TakeAll", m_container, new Vector2(-130, -4), "Take All");
+        m_stackAllButton = ButtonAt("StackAll", m_container, new Vector2(-10, -4), "Place stacks");
         m_dragItemPrefab = new GameObject("drag_item", typeof(RectTransform));
         m_dragItemPrefab.SetActive(false);
         m_dragItemPrefab.AddComponent<Image>().raycastTarget = false;
         Text("amount", m_dragItemPrefab.transform, Vector2.zero, "").raycastTarget = false;
         m_splitPanel = Rect("SplitDialog", m_inventoryRoot, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(0, 0), new Vector2(300, 150));
         m_splitAmount = Text("split_amount", m_splitPanel, new Vector2(0, -20), "");
-        ButtonAt("SplitOk", m_splitPanel, new Vector2(0, 20), "OK").onClick.AddListener(OnSplitOk);
+        ButtonAt("SplitOk", m_splitPanel, new Vector2(-95, 20), "OK").onClick.AddListener(OnSplitOk);
         m_splitPanel.gameObject.SetActive(false);
     }
     static RectTransform Rect(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Vector2 size)
@@ -339,7 +339,8 @@ public class InventoryGui : MonoBehaviour
     }
     static Button ButtonAt(string name, Transform parent, Vector2 position, string label)
     {
-        var rt = Rect(name, parent, new Vector2(0.5f, 0), new Vector2(0.5f, 0), position, new Vector2(200, 45));
+        var rt = Rect(name, parent, new Vector2(1, 1), new Vector2(1, 1), position, new Vector2(110, 30));
+        rt.pivot = new Vector2(1, 1);
         var b = rt.gameObject.AddComponent<Button>(); b.targetGraphic = rt.gameObject.AddComponent<Image>();
         var t = Text("Text", rt, Vector2.zero, label); t.raycastTarget = false; ((RectTransform)t.transform).anchorMin = Vector2.zero; ((RectTransform)t.transform).anchorMax = Vector2.one; ((RectTransform)t.transform).sizeDelta = Vector2.zero;
         return b;
@@ -359,6 +360,7 @@ public class InventoryGui : MonoBehaviour
         var go = new GameObject("InventoryElement", typeof(RectTransform));
         go.SetActive(false);
         ((RectTransform)go.transform).sizeDelta = new Vector2(64, 64);
+        ((RectTransform)go.transform).pivot = new Vector2(0, 1);
         go.AddComponent<Image>();
         var e = go.AddComponent<InventoryElement>();
         go.AddComponent<UIInputHandler>(); go.AddComponent<UIDragHandler>();

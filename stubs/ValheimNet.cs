@@ -157,7 +157,12 @@ public sealed class ZDOMan
     static long s_sessionID;
     uint _nextId = 1;
     readonly Dictionary<ZDOID, ZDO> _objects = new();
-    public ZDOMan(long sessionID) { instance = this; s_sessionID = sessionID; }
+    // A new session over the world's saved objects, which wait for an owner.
+    public ZDOMan(long sessionID, IEnumerable<ZDO> saved = null)
+    {
+        instance = this; s_sessionID = sessionID;
+        foreach (var zdo in saved ?? Enumerable.Empty<ZDO>()) { zdo.SetOwner(0); _objects[zdo.m_uid] = zdo; _nextId = Math.Max(_nextId, zdo.m_uid.ID + 1); }
+    }
     public static long GetSessionID() => s_sessionID;
     public ZDO CreateNewZDO(Vector3 position)
     {
@@ -225,6 +230,8 @@ public sealed class ZRoutedRpc
 
 public sealed class ZNetView : MonoBehaviour
 {
+    // The saved object the next view is created for, as ZNetScene sets it when it loads the world.
+    public static ZDO m_initZDO;
     ZDO m_zdo;
     readonly Dictionary<int, Delegate> _rpcs = new();
     public ZDO GetZDO() => m_zdo;
@@ -236,7 +243,9 @@ public sealed class ZNetView : MonoBehaviour
     void Awake()
     {
         if (ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
+        m_zdo = m_initZDO ?? ZDOMan.instance.CreateNewZDO(transform.position);
+        m_initZDO = null;
+        if (!m_zdo.HasOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
         m_zdo.m_prefab = GetPrefabName().GetStableHashCode();
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }

@@ -22,6 +22,7 @@ public class Humanoid : Character
 {
     protected Inventory m_inventory = new("Inventory", null, 8, 4);
     public List<ItemDrop.ItemData> m_equipped = new();
+    protected override void Awake() { base.Awake(); }
     public Inventory GetInventory() => m_inventory;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && m_equipped.Contains(item);
 
