@@ -261,7 +261,8 @@ public sealed class ZNetView : MonoBehaviour
     {
         if (m_zdo == null || !_rpcs.TryGetValue(method.GetStableHashCode(), out var f)) return;
         long sender = ZDOMan.GetSessionID();
-        f.DynamicInvoke(new object[] { sender }.Concat(parameters).ToArray());
+        var received = parameters.Select(p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p);
+        f.DynamicInvoke(new object[] { sender }.Concat(received).ToArray());
     }
 }
 

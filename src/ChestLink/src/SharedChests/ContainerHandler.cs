@@ -10,26 +10,14 @@ public static class ContainerHandler
     // Requester: takes the amount out of the player's inventory and asks the owner to store it.
     public static void AddItemToChest(Container chest, ItemDrop.ItemData item, Inventory playerInventory, Vector2i targetSlot, ZDOID sender, int amount)
     {
-        var sent = item.Clone();
-        sent.m_stack = System.Math.Min(amount, item.m_stack);
-        var request = new RequestChestAdd(sent, targetSlot, item.m_gridPos, sender, playerInventory);
-        playerInventory.RemoveItem(item, sent.m_stack);
-        InventoryBlock.Get(playerInventory).BlockSlot(item.m_gridPos, request.RequestID);
+        var request = new RequestChestAdd(item, System.Math.Min(amount, item.m_stack), targetSlot, sender, playerInventory);
         GamePatches.InvokeRPC(chest.m_nview, ContainerPatch.ItemAddRPC, request);
     }
 
     // Requester: reserves the asked slot, takes out the item to switch in, and asks the owner for the item.
     public static void RemoveItemFromChest(Container chest, ItemDrop.ItemData item, Inventory playerInventory, Vector2i targetSlot, ZDOID sender, int amount, ItemDrop.ItemData switchItem)
     {
-        ItemDrop.ItemData switched = null;
-        if (switchItem != null && playerInventory.ContainsItem(switchItem))
-        {
-            switched = switchItem.Clone();
-            playerInventory.RemoveItem(switchItem);
-        }
-
-        var request = new RequestChestRemove(item, amount, targetSlot, sender, switched, playerInventory);
-        InventoryBlock.Get(playerInventory).BlockSlot(targetSlot, request.RequestID);
+        var request = new RequestChestRemove(item, amount, targetSlot, sender, switchItem, playerInventory);
         GamePatches.InvokeRPC(chest.m_nview, ContainerPatch.ItemRemoveRPC, request);
     }
 

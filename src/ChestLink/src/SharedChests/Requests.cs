@@ -25,6 +25,11 @@ public abstract class Request
 
     internal abstract void Write(ZPackage package);
 
+    // Takes out of the requester's inventory what the request sends and reserves the slots it waits on.
+    internal virtual void Prepare()
+    {
+    }
+
     // Applies the owner's reply on the requester's side.
     internal abstract void ApplyResponse(bool accepted, List<ItemDrop.ItemData> items);
 
@@ -143,11 +148,15 @@ public class RequestConsume : Request
 
 public class RequestChestAdd : Request
 {
-    public RequestChestAdd(ItemDrop.ItemData item, Vector2i target, Vector2i from, ZDOID sender, Inventory inventory) : base(inventory)
+    private readonly ItemDrop.ItemData source;
+
+    public RequestChestAdd(ItemDrop.ItemData item, int amount, Vector2i target, ZDOID sender, Inventory inventory) : base(inventory)
     {
-        this.Item = item;
+        this.source = item;
+        this.Item = item.Clone();
+        this.Item.m_stack = amount;
         this.Target = target;
-        this.From = from;
+        this.From = item.m_gridPos;
         this.Sender = sender;
     }
 
@@ -158,6 +167,12 @@ public class RequestChestAdd : Request
     public Vector2i From { get; }
 
     public ZDOID Sender { get; }
+
+    internal override void Prepare()
+    {
+        this.Inventory.RemoveItem(this.source, this.Item.m_stack);
+        InventoryBlock.Get(this.Inventory).BlockSlot(this.From, this.RequestID);
+    }
 
     internal override void Write(ZPackage package)
     {
@@ -185,8 +200,11 @@ public class RequestChestRemove : Request
         this.Amount = amount;
         this.Target = target;
         this.Sender = sender;
-        this.SwitchItem = switchItem;
+        this.switchSource = switchItem;
+        this.SwitchItem = switchItem?.Clone();
     }
+
+    private readonly ItemDrop.ItemData switchSource;
 
     public ItemDrop.ItemData Item { get; }
 
@@ -199,6 +217,16 @@ public class RequestChestRemove : Request
     public ZDOID Sender { get; }
 
     public ItemDrop.ItemData SwitchItem { get; }
+
+    internal override void Prepare()
+    {
+        if (this.switchSource != null && !this.Inventory.RemoveItem(this.switchSource))
+        {
+            throw new System.InvalidOperationException("The item to switch in is gone");
+        }
+
+        InventoryBlock.Get(this.Inventory).BlockSlot(this.Target, this.RequestID);
+    }
 
     internal override void Write(ZPackage package)
     {

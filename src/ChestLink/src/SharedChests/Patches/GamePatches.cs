@@ -6,12 +6,13 @@ namespace ChestLink.SharedChests.Patches;
 [HarmonyPatch]
 public static class GamePatches
 {
-    // Records the request as pending and sends it to the chest's owner.
+    // Writes the request's evidence, takes out what it sends, records it as pending and sends it to the chest's owner.
     public static void InvokeRPC(ZNetView netView, string rpc, Request request)
     {
         request.Chest = netView.GetComponent<Container>();
-        PackageHandler.Add(request);
         ChestLinkTransactions.BeginSharedEvidence(request.EvidenceId, request.Chest, true);
+        request.Prepare();
+        PackageHandler.Add(request);
         var package = new ZPackage();
         package.Write(request.RequestID);
         request.Write(package);

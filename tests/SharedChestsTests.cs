@@ -1,0 +1,43 @@
+using System.Linq;
+using Xunit;
+
+namespace ChestLink.Tests
+{
+    public class SharedChestsTests
+    {
+        const string Debug = "[Debug]\nLogging = true\n";
+        const string House = "players 2\n" + Scripts.TwoChestHouse + "\nput c1 Wood 30\nput c2 Raspberry 20\nput c2 Hammer 1\nput player Stone 5\nopen c1";
+
+        static int Count(HostRun run, string name) =>
+            run.Host.Chests.Values.Select(c => c.GetInventory()).Append(run.Host.Player.GetInventory()).Sum(i => i.CountItems(name));
+
+        [Fact]
+        public void MultiplayerMovesAndUsesGoThroughOwnerRequests()
+        {
+            using var run = new HostRun(Debug);
+            run.Play(House);
+            var output = run.Play("slot 5 ctrl\npslot 0 0 ctrl\nslot 15 right\nslot 16 right");
+            Assert.Equal(4, output.Split('\n').Count(l => l.Contains("[Shared] backend=ChestLink.SharedChests elapsed=")));
+            var player = run.Host.Player.GetInventory();
+            Assert.Equal(30, player.CountItems("$item_wood"));
+            Assert.Equal(5, run.Host.Chests["c1"].GetInventory().CountItems("$item_stone"));
+            Assert.Equal(19, Count(run, "$item_raspberries"));
+            Assert.Contains(run.Host.Player.m_foods, f => f.m_shared.m_name == "$item_raspberries");
+            Assert.True(run.Host.Player.IsItemEquiped(player.GetAllItems().Single(i => i.m_shared.m_name == "$item_hammer")));
+            Assert.Equal(30, Count(run, "$item_wood"));
+            Assert.Equal(5, Count(run, "$item_stone"));
+        }
+
+        [Fact]
+        public void UsingAToolWithAFullInventoryIsRefused()
+        {
+            using var run = new HostRun(Debug);
+            run.Play(House);
+            var output = run.Play("put player Stone 1595\nslot 16 right");
+            Assert.Contains("[Center] Make room in your inventory first.", output);
+            Assert.DoesNotContain("[Shared] backend", output);
+            Assert.Equal(1, run.Host.Chests["c2"].GetInventory().CountItems("$item_hammer"));
+            Assert.Equal(1600, Count(run, "$item_stone"));
+        }
+    }
+}
