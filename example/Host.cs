@@ -75,7 +75,7 @@ namespace ChestLink.Example
                 case "piece": Place(new Placed { Kind = "piece", Args = words[1..] }); break;
                 case "chest": Place(new Placed { Kind = "chest", Id = words[1], Prefab = words[2], Args = words[3..] }); break;
                 case "put": Put(words[1], words[2], Int(words[3])); break;
-                case "open": Open(words[1]); break;
+                case "open": if (words.Length > 1) Open(words[1]); else InventoryGui.instance.Show(null); break;
                 case "close": InventoryGui.instance.Hide(); break;
                 case "click": Click(rest); break;
                 case "filter": Filter(rest); break;
@@ -377,7 +377,7 @@ namespace ChestLink.Example
                 if (Environment.GetEnvironmentVariable("HOSTDEBUG") != null) foreach (var e in Active<InventoryElement>()) { var path = ""; for (var t = e.transform; t != null; t = t.parent) path = t.gameObject.name + "[" + ((t as RectTransform)?.ScreenRect.ToString() ?? "") + (t.GetComponent<RectMask2D>() != null ? " MASK" : "") + "]/" + path; _out.WriteLine(path); }
                 _out.WriteLine($"GRID: {slots.Count} slots shown");
                 for (int i = 0; i < slots.Count; i++)
-                    if (slots[i].m_icon.enabled) _out.WriteLine($"  slot {i}: {Localization.instance.Localize(slots[i].m_tooltip.m_topic)} {slots[i].m_amount.text}".TrimEnd());
+                    if (slots[i].m_icon.enabled) _out.WriteLine($"  slot {i}: {Localization.instance.Localize(slots[i].m_tooltip.m_topic)} {(slots[i].m_amount.enabled ? slots[i].m_amount.text : "")}".TrimEnd());
                 var buttons = Active<Button>().Select(b => b.GetComponentsInChildren<TMP_Text>().FirstOrDefault(t => t.enabled && t.text.Length > 0)?.text).Where(t => t != null);
                 _out.WriteLine("BUTTONS: " + string.Join(" | ", buttons));
             }
