@@ -10,7 +10,7 @@ namespace ChestLink.Compatibility
     // (0.6.2+) and the types and members ChestLink relies on are present.
     internal static class MultiUserChestCompat
     {
-        internal const string PluginGuid = "com.modder.valheim.MultiUserChest";
+        internal const string PluginGuid = "com.maxsch.valheim.MultiUserChest";
         internal const string MinimumVersion = "0.6.2";
 
         internal static bool Installed { get; private set; }
