@@ -261,7 +261,8 @@ public sealed class ZNetView : MonoBehaviour
     {
         if (m_zdo == null || !_rpcs.TryGetValue(method.GetStableHashCode(), out var f)) return;
         long sender = ZDOMan.GetSessionID();
-        f.DynamicInvoke(new object[] { sender }.Concat(parameters).ToArray());
+        // A package arrives as the receiver reads it off the wire: a fresh copy, read from its start.
+        f.DynamicInvoke(new object[] { sender }.Concat(parameters.Select(p => p is ZPackage z ? new ZPackage(z.GetArray()) : p)).ToArray());
     }
 }
 
