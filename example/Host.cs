@@ -105,6 +105,7 @@ namespace ChestLink.Example
             var canvasGo = new GameObject("GUI", typeof(RectTransform));
             _canvas = canvasGo.AddComponent<Canvas>();
             EventSystem.current = canvasGo.AddComponent<EventSystem>();
+            _terminal = canvasGo.AddComponent<Terminal>();
             foreach (var (name, version) in _mods) LoadPlugin(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, name + ".dll")), version);
             LoadPlugin(typeof(ChestLinkPlugin).Assembly, null);
             EnterWorld();
@@ -132,7 +133,6 @@ namespace ChestLink.Example
             var znet = net.AddComponent<ZNet>();
             znet.m_world = new World("ExampleWorld", WorldUid); znet.m_nrOfPlayers = _players;
             net.AddComponent<ZNetScene>(); net.AddComponent<ZoneSystem>(); net.AddComponent<MessageHud>();
-            _terminal = net.AddComponent<Terminal>();
             var db = net.AddComponent<ObjectDB>();
             LoadItems(db);
             net.SetActive(true);
