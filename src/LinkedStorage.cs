@@ -2632,7 +2632,10 @@ internal static class LinkedStoragePanel
         if (slot == null || dragItem == null || dragInventory == null || dragAmount <= 0)
             return;
         if (!CanMutateSource(slot.Source))
+        {
+            ChestLinkTransactions.ReportFirstBlockedAttempt("MOVE-IN", new[] { slot.Source });
             return;
+        }
         if (ReferenceEquals(dragInventory, slot.Inventory) &&
             dragItem.m_gridPos.x == slot.X && dragItem.m_gridPos.y == slot.Y)
         {
