@@ -145,7 +145,7 @@ namespace ChestLink.Example
             playerGo.SetActive(false);
             playerGo.AddComponent<ZNetView>();
             var player = playerGo.AddComponent<Player>();
-            player.m_playerID = PlayerId; player.m_playerName = "Example";
+            player.m_playerID = PlayerId;
             Player.m_localPlayer = player;
             playerGo.SetActive(true);
             if (_savedInventory != null) player.GetInventory().Load(new ZPackage(_savedInventory));
@@ -292,7 +292,7 @@ namespace ChestLink.Example
         {
             var point = Center(rect);
             for (var t = rect.parent; t != null; t = t.parent)
-                if ((t.GetComponent<RectMask2D>() != null || t.GetComponent<Mask>() != null) && !RectTransformUtility.RectangleContainsScreenPoint((RectTransform)t, point)) return false;
+                if (t.GetComponent<RectMask2D>() != null && !RectTransformUtility.RectangleContainsScreenPoint((RectTransform)t, point)) return false;
             return true;
         }
         static Vector2 Center(Transform t)

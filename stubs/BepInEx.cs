@@ -82,8 +82,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
     }
 }
 
@@ -149,7 +147,6 @@ namespace BepInEx.Configuration
         readonly List<ConfigEntryBase> _entries = new();
         readonly Dictionary<(string, string), string> _orphans = new();
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = configPath;

@@ -14,7 +14,6 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum KeyCode { None, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Delete = 127, Mouse0 = 323, Mouse1, Mouse2, RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308 }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -22,7 +21,6 @@ namespace UnityEngine
         internal bool m_destroyed;
         int _id = _nextId++;
         public string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
         public override string ToString() => name;
 
@@ -35,13 +33,10 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) { if (!Dead(obj)) obj.OnDestroyed(); }
         public static void Destroy(Object obj, float delay) => Destroy(obj);
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-        public static void DontDestroyOnLoad(Object obj) { }
         internal virtual void OnDestroyed() { m_destroyed = true; }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object =>
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.m_components).OfType<T>().Where(c => c).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
@@ -180,7 +175,6 @@ namespace UnityEngine
         public Type[] Types;
         public RequireComponent(Type a, Type b = null, Type c = null) { Types = new[] { a, b, c }; }
     }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 
     public class Component : Object
     {
@@ -208,16 +202,10 @@ namespace UnityEngine
     }
 
     public class YieldInstruction { }
-    public class CustomYieldInstruction : YieldInstruction { }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
+    public sealed class WaitForSecondsRealtime : YieldInstruction
     {
         internal readonly float Seconds;
         public WaitForSecondsRealtime(float time) { Seconds = time; }
-    }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-        public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
     public sealed class Coroutine : YieldInstruction { internal Routine Routine; }
     internal sealed class Routine
@@ -271,7 +259,6 @@ namespace UnityEngine
                 switch (top.Current)
                 {
                     case WaitForSecondsRealtime w: r.WaitUntil = Time.realtimeSinceStartup + w.Seconds; return;
-                    case WaitForSeconds w: r.WaitUntil = Time.realtimeSinceStartup + w.Seconds; return;
                     case IEnumerator nested: r.Stack.Push(nested); continue;
                     case Coroutine c: if (!c.Routine.Done) { r.Stack.Push(WaitFor(c.Routine)); } return;
                     default: return;
@@ -287,7 +274,6 @@ namespace UnityEngine
             m_routines.Add(r); Advance(r);
             return r.Handle;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine?.Routine != null) { routine.Routine.Done = true; m_routines.Remove(routine.Routine); } }
         public void StopAllCoroutines() { foreach (var r in m_routines) r.Done = true; m_routines.Clear(); }
         internal override void OnEnabledChanged(bool value) { if (m_awoken) Message(value ? "OnEnable" : "OnDisable"); }
         internal override void OnDestroyed()
@@ -316,10 +302,8 @@ namespace UnityEngine
     {
         public static float realtimeSinceStartup { get; internal set; }
         public static double unscaledTimeAsDouble => realtimeSinceStartup;
-        public static float unscaledTime => realtimeSinceStartup;
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 30f;
-        public static float unscaledDeltaTime => deltaTime;
         public static int frameCount { get; internal set; }
     }
 
@@ -331,18 +315,16 @@ namespace UnityEngine
         public static void LogException(Exception e) => Console.WriteLine("[Exception] " + e);
     }
 
-    // Input state set by the host; Down flags last one frame.
+    // Input state set by the host; the wheel turns for one frame.
     public static class Input
     {
-        static readonly HashSet<KeyCode> Held = new(), Down = new();
+        static readonly HashSet<KeyCode> Held = new();
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
         public static bool GetKey(KeyCode key) => Held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
-        public static void SetKey(KeyCode key, bool held) { if (held) { if (Held.Add(key)) Down.Add(key); } else Held.Remove(key); }
-        internal static void EndFrame() { Down.Clear(); mouseScrollDelta = Vector2.zero; }
+        public static void SetKey(KeyCode key, bool held) { if (held) Held.Add(key); else Held.Remove(key); }
+        internal static void EndFrame() { mouseScrollDelta = Vector2.zero; }
     }
 
     public static class Screen
@@ -363,15 +345,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Application
-    {
-        public static bool isBatchMode => true;
-    }
-
-    public sealed class Camera : Behaviour
-    {
-        public static Camera main => null;
-    }
+    public sealed class Camera : Behaviour { }
 
     public sealed class Animator : Behaviour
     {
@@ -382,6 +356,4 @@ namespace UnityEngine
 
     public sealed class Sprite : Object { }
     public class Material : Object { }
-    public class Texture2D : Object { }
-    public class Font : Object { }
 }

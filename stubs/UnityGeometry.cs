@@ -80,7 +80,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1, 1);
-        public static Color black => new(0, 0, 0, 1);
         public static Color clear => new(0, 0, 0, 0);
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -102,7 +101,6 @@ namespace UnityEngine
         public Vector2 position => new(x, y);
         public bool Contains(Vector2 p) => p.x >= x && p.x < xMax && p.y >= y && p.y < yMax;
         public bool Contains(Vector3 p) => Contains((Vector2)p);
-        public bool Overlaps(Rect o) => o.xMax > x && o.x < xMax && o.yMax > y && o.y < yMax;
         public override string ToString() => $"(x:{x:0.00}, y:{y:0.00}, width:{width:0.00}, height:{height:0.00})";
     }
 
@@ -142,7 +140,6 @@ namespace UnityEngine
         public static float Sqrt(float v) => MathF.Sqrt(v);
         public static float Sin(float v) => MathF.Sin(v);
         public static float Cos(float v) => MathF.Cos(v);
-        public static bool Approximately(float a, float b) => Math.Abs(a - b) < 1e-5f;
     }
 
     public class Transform : Component
@@ -159,14 +156,12 @@ namespace UnityEngine
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
         public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
         public virtual Vector3 position
         {
             get => m_parent == null ? localPosition : m_parent.position + Vector3.Scale(m_parent.lossyScale, localPosition);
             set { var o = m_parent == null ? Vector3.zero : m_parent.position; var s = m_parent == null ? Vector3.one : m_parent.lossyScale; localPosition = new Vector3((value.x - o.x) / s.x, (value.y - o.y) / s.y, (value.z - o.z) / s.z); }
         }
         public Vector3 InverseTransformPoint(Vector3 world) { var p = position; var s = lossyScale; return new Vector3((world.x - p.x) / s.x, (world.y - p.y) / s.y, (world.z - p.z) / s.z); }
-        public Vector3 TransformPoint(Vector3 local) => position + Vector3.Scale(lossyScale, local);
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -179,9 +174,6 @@ namespace UnityEngine
                     if (t.gameObject.activeInHierarchy) foreach (var c in t.gameObject.m_components.ToList()) if (c is MonoBehaviour mb) mb.RunAwake();
         }
         public void SetAsLastSibling() { if (m_parent == null) return; m_parent.m_children.Remove(this); m_parent.m_children.Add(this); }
-        public void SetAsFirstSibling() { if (m_parent == null) return; m_parent.m_children.Remove(this); m_parent.m_children.Insert(0, this); }
-        public void SetSiblingIndex(int index) { if (m_parent == null) return; m_parent.m_children.Remove(this); m_parent.m_children.Insert(Math.Clamp(index, 0, m_parent.m_children.Count), this); }
-        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
         public Transform Find(string n) => m_children.FirstOrDefault(c => c.gameObject.name == n);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
         internal IEnumerable<Transform> SelfAndDescendants() { yield return this; foreach (var c in m_children.ToList()) foreach (var d in c.SelfAndDescendants()) yield return d; }
@@ -193,7 +185,6 @@ namespace UnityEngine
     // (the root canvas) covers the screen. World space here is screen pixels.
     public sealed class RectTransform : Transform
     {
-        public enum Edge { Left, Right, Top, Bottom }
         public enum Axis { Horizontal, Vertical }
         public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
@@ -254,9 +245,6 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public bool overrideSorting { get; set; }
-        public int sortingOrder { get; set; }
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas { get { var c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
         public Rect pixelRect => new(0, 0, Screen.width, Screen.height);
     }

@@ -37,7 +37,6 @@ namespace UnityEngine.EventSystems
 {
     using System.Linq;
     public class UIBehaviour : MonoBehaviour { }
-    public enum PointerButton { Left, Right, Middle }
     public class BaseEventData { }
     public class PointerEventData : BaseEventData
     {
@@ -47,8 +46,6 @@ namespace UnityEngine.EventSystems
     }
     public interface IEventSystemHandler { }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
@@ -80,8 +77,7 @@ namespace UnityEngine.EventSystems
                     if (g == null || !g.enabled || !g.raycastTarget || !t.gameObject.activeInHierarchy || !(t is RectTransform rt) || !rt.ScreenRect.Contains(point)) continue;
                     bool clipped = false;
                     for (var p = t.parent; p != null && !clipped; p = p.parent)
-                        if ((p.GetComponent<UI.RectMask2D>() != null || p.GetComponent<UI.Mask>() != null) && !((RectTransform)p).ScreenRect.Contains(point)) clipped = true;
-                        else if (p.GetComponent<UI.CanvasGroup>() is UI.CanvasGroup cg && !cg.blocksRaycasts) clipped = true;
+                        if (p.GetComponent<UI.RectMask2D>() != null && !((RectTransform)p).ScreenRect.Contains(point)) clipped = true;
                     if (!clipped) hits.Add(t.gameObject);
                 }
             hits.Reverse();
@@ -126,7 +122,6 @@ namespace UnityEngine.UI
         readonly List<UIVertex> _verts = new();
         readonly List<int> _indices = new();
         public int currentVertCount => _verts.Count;
-        public int currentIndexCount => _indices.Count;
         public void Clear() { _verts.Clear(); _indices.Clear(); }
         public void AddVert(UIVertex v) => _verts.Add(v);
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => _verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
@@ -142,15 +137,12 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
         public virtual void SetVerticesDirty() { }
-        public virtual void SetAllDirty() { SetVerticesDirty(); }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { }
         protected virtual void OnPopulateMesh(VertexHelper vh) { vh.Clear(); }
         // Builds the mesh the way the canvas would before drawing.
         public VertexHelper Rebuild() { var vh = new VertexHelper(); OnPopulateMesh(vh); return vh; }
     }
     public class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
@@ -168,16 +160,12 @@ namespace UnityEngine.UI
         public int fillOrigin { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
-    public class RawImage : MaskableGraphic { }
 
-    public class BaseMeshEffect : UIBehaviour { }
-    public class Shadow : BaseMeshEffect
+    public class Outline : UIBehaviour
     {
         public Color effectColor { get; set; } = new(0, 0, 0, 0.5f);
         public Vector2 effectDistance { get; set; } = new(1, -1);
-        public bool useGraphicAlpha { get; set; } = true;
     }
-    public class Outline : Shadow { }
 
     public struct ColorBlock
     {
@@ -234,23 +222,6 @@ namespace UnityEngine.UI
     }
 
     public class RectMask2D : UIBehaviour { }
-    public class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
-    public class LayoutElement : UIBehaviour
-    {
-        public bool ignoreLayout { get; set; }
-        public float preferredWidth { get; set; } = -1;
-        public float preferredHeight { get; set; } = -1;
-        public float minWidth { get; set; } = -1;
-        public float minHeight { get; set; } = -1;
-        public float flexibleWidth { get; set; } = -1;
-    }
-    public class ContentSizeFitter : UIBehaviour { }
-    public class CanvasGroup : Behaviour
-    {
-        public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-    }
 }
 
 namespace TMPro
@@ -262,32 +233,17 @@ namespace TMPro
 
     public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, MidlineLeft, Midline, MidlineRight, BottomLeft, Bottom, BottomRight, CenterGeoAligned }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, UpperCase = 16, SmallCaps = 32 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
-    public enum TextWrappingModes { NoWrap, Normal }
     public class TMP_FontAsset : Object { }
 
     public class TMP_Text : MaskableGraphic
     {
         public virtual string text { get; set; } = "";
         public float fontSize { get; set; } = 18f;
-        public bool enableAutoSizing { get; set; }
-        public float fontSizeMin { get; set; }
-        public float fontSizeMax { get; set; }
         public TextAlignmentOptions alignment { get; set; }
         public FontStyles fontStyle { get; set; }
         public TMP_FontAsset font { get; set; }
         public Material fontSharedMaterial { get; set; }
-        public bool enableWordWrapping { get; set; } = true;
-        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public TextOverflowModes overflowMode { get; set; }
-        public bool richText { get; set; } = true;
         public Vector4 margin { get; set; }
-        public float characterSpacing { get; set; }
-        // Width of the laid-out text: a fixed advance per character.
-        public float preferredWidth => (text ?? "").Length * fontSize * 0.55f;
-        public float preferredHeight => fontSize * 1.2f;
-        public void SetText(string value) => text = value;
-        public void ForceMeshUpdate() { }
     }
     public class TextMeshProUGUI : TMP_Text { }
 

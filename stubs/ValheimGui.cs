@@ -186,7 +186,6 @@ public class InventoryGui : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_animator.GetBool("visible");
-    public bool IsContainerOpen() => m_currentContainer != null;
 
     public void Show(Container container, int activeGroup = 1)
     {

@@ -31,11 +31,6 @@ public partial class ItemDrop : MonoBehaviour
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_food;
-            public float m_foodStamina;
-            public float m_foodEitr;
-            public float m_foodBurnTime;
-            public string m_ammoType = "";
-            public bool m_isDrink;
         }
 
         public int m_stack = 1;
@@ -80,8 +75,6 @@ public class Inventory
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
-    public float GetTotalWeight() => m_totalWeight;
     public void UpdateTotalWeight() => m_totalWeight = m_inventory.Sum(i => i.GetWeight());
     public void Changed() => Changed(false, false);
     // Both flags are what the mod passes; the inventory recounts its weight and notifies its owner either way.
@@ -90,7 +83,6 @@ public class Inventory
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
     public Vector2i FindEmptySlot(bool topFirst)

@@ -1,8 +1,8 @@
 // Stand-in for Valheim's network and world-data classes (assembly_valheim, global namespace) for a
 // world run in one process: ZPackage (a real binary buffer), ZDOID/ZDO/ZDOMan holding each object's
 // data with owner and data revision, ZNet (server, player count and world set by the host),
-// ZNetView/ZNetScene tying objects to their ZDO, ZRoutedRpc and ZNetView RPCs delivered to the
-// handlers registered on the target, ZoneSystem and ZInput. Only members the mod calls.
+// ZNetView/ZNetScene tying objects to their ZDO, ZRoutedRpc's peer ids, ZNetView RPCs delivered to
+// the handlers registered on the target, ZoneSystem and ZInput. Only members the mod calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,33 +49,22 @@ public sealed class ZPackage
     BinaryReader _reader;
     public ZPackage() { _writer = new BinaryWriter(_stream); _reader = new BinaryReader(_stream); }
     public ZPackage(byte[] data) : this() { _writer.Write(data); _stream.Position = 0; }
-    public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
     public byte[] GetArray() { _writer.Flush(); return _stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
-    public int Size() => (int)_stream.Length;
-    public void SetPos(int pos) => _stream.Position = pos;
     public void Write(int v) => _writer.Write(v);
     public void Write(uint v) => _writer.Write(v);
     public void Write(long v) => _writer.Write(v);
     public void Write(float v) => _writer.Write(v);
     public void Write(bool v) => _writer.Write(v);
     public void Write(string v) => _writer.Write(v ?? "");
-    public void Write(byte[] v) { _writer.Write(v.Length); _writer.Write(v); }
-    public void Write(ZPackage p) => Write(p.GetArray());
     public void Write(ZDOID id) { _writer.Write(id.UserID); _writer.Write(id.ID); }
     public void Write(Vector2i v) { _writer.Write(v.x); _writer.Write(v.y); }
-    public void Write(Vector3 v) { _writer.Write(v.x); _writer.Write(v.y); _writer.Write(v.z); }
     public int ReadInt() => _reader.ReadInt32();
-    public uint ReadUInt() => _reader.ReadUInt32();
     public long ReadLong() => _reader.ReadInt64();
     public float ReadSingle() => _reader.ReadSingle();
     public bool ReadBool() => _reader.ReadBoolean();
     public string ReadString() => _reader.ReadString();
-    public byte[] ReadByteArray() => _reader.ReadBytes(_reader.ReadInt32());
-    public ZPackage ReadPackage() => new(ReadByteArray());
     public ZDOID ReadZDOID() => new(_reader.ReadInt64(), _reader.ReadUInt32());
     public Vector2i ReadVector2i() => new(_reader.ReadInt32(), _reader.ReadInt32());
-    public Vector3 ReadVector3() => new(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
 }
 
 public readonly struct ZDOID : IEquatable<ZDOID>
@@ -96,8 +85,6 @@ public readonly struct ZDOID : IEquatable<ZDOID>
 public static class ZDOVars
 {
     public static readonly int s_items = "items".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
 }
 
 // An object's networked data: typed values by key hash, owner peer and a data revision that
@@ -108,17 +95,12 @@ public sealed class ZDO
     long _owner;
     readonly Dictionary<int, object> _values = new();
     public uint DataRevision { get; private set; }
-    public uint OwnerRevision { get; private set; }
-    public int m_prefab;
     public Vector3 m_position;
     internal ZDO(ZDOID id, Vector3 position) { m_uid = id; m_position = position; }
     public long GetOwner() => _owner;
     public bool HasOwner() => _owner != 0;
     public bool IsOwner() => _owner != 0 && _owner == ZDOMan.GetSessionID();
-    public void SetOwner(long uid) { if (_owner == uid) return; _owner = uid; OwnerRevision++; }
-    public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 p) => m_position = p;
-    public int GetPrefab() => m_prefab;
+    public void SetOwner(long uid) { if (_owner == uid) return; _owner = uid; }
     void SetValue(int key, object value)
     {
         if (_values.TryGetValue(key, out var old) && (Equals(old, value) || old is byte[] a && value is byte[] b && a.SequenceEqual(b))) return;
@@ -126,29 +108,9 @@ public sealed class ZDO
     }
     T GetValue<T>(int key, T def) => _values.TryGetValue(key, out var v) && v is T t ? t : def;
     public void Set(int key, byte[] value) => SetValue(key, value?.ToArray());
-    public void Set(int key, string value) => SetValue(key, value);
-    public void Set(int key, int value) => SetValue(key, value);
-    public void Set(int key, long value) => SetValue(key, value);
-    public void Set(int key, float value) => SetValue(key, value);
-    public void Set(int key, bool value) => SetValue(key, value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, bool value) => SetValue(name.GetStableHashCode(), value);
     public byte[] GetByteArray(int key, byte[] def = null) => GetValue(key, def);
-    public byte[] GetByteArray(string name, byte[] def = null) => GetByteArray(name.GetStableHashCode(), def);
-    public string GetString(int key, string def = "") => GetValue(key, def);
-    public string GetString(string name, string def = "") => GetString(name.GetStableHashCode(), def);
-    public int GetInt(int key, int def = 0) => GetValue(key, def);
-    public int GetInt(string name, int def = 0) => GetInt(name.GetStableHashCode(), def);
-    public long GetLong(int key, long def = 0) => GetValue(key, def);
-    public long GetLong(string name, long def = 0) => GetLong(name.GetStableHashCode(), def);
-    public float GetFloat(int key, float def = 0) => GetValue(key, def);
-    public float GetFloat(string name, float def = 0) => GetFloat(name.GetStableHashCode(), def);
-    public bool GetBool(int key, bool def = false) => GetValue(key, def);
-    public bool GetBool(string name, bool def = false) => GetBool(name.GetStableHashCode(), def);
+    public bool GetBool(string name, bool def = false) => GetValue(name.GetStableHashCode(), def);
 }
 
 public sealed class ZDOMan
@@ -170,7 +132,6 @@ public sealed class ZDOMan
         _objects[zdo.m_uid] = zdo; return zdo;
     }
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : _objects.TryGetValue(id, out var z) ? z : null;
-    public IEnumerable<ZDO> GetAllZDOs() => _objects.Values;
     // One process holds the whole world, so every peer already sees the data.
     public void ForceSendZDO(long peerID, ZDOID id) { }
     public void Shutdown() { if (instance == this) instance = null; }
@@ -180,7 +141,6 @@ public sealed class ZNetPeer
 {
     public long m_uid;
     public ZDOID m_characterID = ZDOID.None;
-    public string m_playerName = "";
     public bool m_ready;
     public bool IsReady() => m_ready;
 }
@@ -215,16 +175,8 @@ public sealed class ZRoutedRpc
     public static ZRoutedRpc instance { get; private set; }
     public long m_id;
     readonly long _server;
-    readonly Dictionary<int, Action<long, object[]>> _functions = new();
     public ZRoutedRpc(long id, long serverPeerID) { instance = this; m_id = id; _server = serverPeerID; }
     public long GetServerPeerID() => _server;
-    public void Register(string name, Action<long> f) => _functions[name.GetStableHashCode()] = (s, a) => f(s);
-    public void Register<T>(string name, Action<long, T> f) => _functions[name.GetStableHashCode()] = (s, a) => f(s, (T)a[0]);
-    public void InvokeRoutedRPC(long target, string method, params object[] parameters)
-    {
-        if (target == m_id || target == 0 && _functions.ContainsKey(method.GetStableHashCode()))
-            if (_functions.TryGetValue(method.GetStableHashCode(), out var f)) f(m_id, parameters);
-    }
     public void Shutdown() { if (instance == this) instance = null; }
 }
 
@@ -238,22 +190,16 @@ public sealed class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
-    public void ClaimOwnership() { if (m_zdo != null && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
-    public string GetPrefabName() => gameObject.name.Replace("(Clone)", "");
     void Awake()
     {
         if (ZDOMan.instance == null) return;
         m_zdo = m_initZDO ?? ZDOMan.instance.CreateNewZDO(transform.position);
         m_initZDO = null;
         if (!m_zdo.HasOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
-        m_zdo.m_prefab = GetPrefabName().GetStableHashCode();
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
     void OnDestroy() { if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo); }
-    public void Register(string name, Action<long> f) => _rpcs[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => _rpcs[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => _rpcs[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => _rpcs[name.GetStableHashCode()] = f;
     // Sends to the owner of the object.
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo.GetOwner(), method, parameters);
     // Every peer of this process shares the object, so the call reaches its handler here.
@@ -275,7 +221,6 @@ public sealed class ZNetScene : MonoBehaviour
     internal void AddInstance(ZDO zdo, ZNetView view) => _instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo) => _instances.Remove(zdo);
     public ZNetView FindInstance(ZDO zdo) => zdo != null && _instances.TryGetValue(zdo, out var v) && v != null ? v : null;
-    public bool IsAreaReady(Vector3 point) => true;
 }
 
 public sealed class ZoneSystem : MonoBehaviour
@@ -294,7 +239,6 @@ public enum GlobalKeys { TeleportAll, NoMap, NoPortals }
 public sealed class ZInput
 {
     public static ZInput instance { get; set; }
-    public static event Action OnResetButtons;
-    public static void ResetAllButtonStates() => OnResetButtons?.Invoke();
-    public static bool GetButton(string name) => false;
+    // The host's input has no button state to reset.
+    public static void ResetAllButtonStates() { }
 }

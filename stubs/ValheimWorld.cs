@@ -94,9 +94,7 @@ public sealed class Player : Humanoid
     protected override void Awake() { base.Awake(); }
     void OnDestroy() { if (m_localPlayer == this) m_localPlayer = null; }
     public long GetPlayerID() => m_playerID;
-    public string GetPlayerName() => m_playerName;
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => MessageHud.instance?.ShowMessage(type, msg, amount, icon);
-    public bool IsTeleporting() => false;
     public void RemoveEquipAction(ItemDrop.ItemData item) { }
 
     // Food needs a free food slot and may not be eaten again while it lasts.
