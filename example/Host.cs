@@ -374,7 +374,6 @@ namespace ChestLink.Example
             if (InventoryGui.IsVisible())
             {
                 var slots = LinkedSlots();
-                if (Environment.GetEnvironmentVariable("HOSTDEBUG") != null) foreach (var e in Active<InventoryElement>()) { var path = ""; for (var t = e.transform; t != null; t = t.parent) path = t.gameObject.name + "[" + ((t as RectTransform)?.ScreenRect.ToString() ?? "") + (t.GetComponent<RectMask2D>() != null ? " MASK" : "") + "]/" + path; _out.WriteLine(path); }
                 _out.WriteLine($"GRID: {slots.Count} slots shown");
                 for (int i = 0; i < slots.Count; i++)
                     if (slots[i].m_icon.enabled) _out.WriteLine($"  slot {i}: {Localization.instance.Localize(slots[i].m_tooltip.m_topic)} {(slots[i].m_amount.enabled ? slots[i].m_amount.text : "")}".TrimEnd());
