@@ -219,6 +219,7 @@ public class InventoryGui : MonoBehaviour
         m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
         m_containerName.text = Localization.instance.Localize(m_currentContainer.GetHoverName());
     }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void CloseContainer()
     {
         if (m_dragInventory != null && Player.m_localPlayer != null && m_dragInventory != Player.m_localPlayer.GetInventory()) SetupDragItem(null, null, 1);

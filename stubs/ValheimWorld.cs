@@ -22,6 +22,8 @@ public class Humanoid : Character
 {
     protected Inventory m_inventory = new("Inventory", null, 8, 4);
     public List<ItemDrop.ItemData> m_equipped = new();
+    // Patched by mods: never inlined into Player.Awake.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     protected override void Awake() { base.Awake(); }
     public Inventory GetInventory() => m_inventory;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && m_equipped.Contains(item);

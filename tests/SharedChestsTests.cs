@@ -29,6 +29,19 @@ namespace ChestLink.Tests
         }
 
         [Fact]
+        public void WhatTheReplyCannotPlaceIsDroppedBesideThePlayer()
+        {
+            using var run = new HostRun(Debug);
+            run.Play(House);
+            run.Play("put player Stone 1595\nslot 5 ctrl");
+            Assert.NotNull(run.Host.Player.GetComponent<ChestLink.SharedChests.HumanoidExtend>());
+            var dropped = UnityEngine.Object.FindObjectsByType<ItemDrop>(UnityEngine.FindObjectsSortMode.None).Single();
+            Assert.Equal(("$item_wood", 30), (dropped.m_itemData.m_shared.m_name, dropped.m_itemData.m_stack));
+            Assert.True(UnityEngine.Vector3.Distance(dropped.transform.position, run.Host.Player.transform.position) < 2f);
+            Assert.Equal(0, Count(run, "$item_wood"));
+        }
+
+        [Fact]
         public void UsingAToolWithAFullInventoryIsRefused()
         {
             using var run = new HostRun(Debug);
