@@ -256,8 +256,9 @@ namespace ChestLink.Example
         {
             var button = Active<Button>().FirstOrDefault(b => b.isActiveAndEnabled && b.GetComponentsInChildren<TMP_Text>().Any(t => t.enabled && Same(t.text, text)));
             if (button == null) { _out.WriteLine("No visible button " + text); return; }
-            button.OnPointerClick(new PointerEventData { button = PointerEventData.InputButton.Left, position = Center(button.transform) });
+            Press(button);
         }
+        static void Press(Button button) => button.OnPointerClick(new PointerEventData { button = PointerEventData.InputButton.Left, position = Center(button.transform) });
         static bool Same(string label, string text) => string.Equals(label.Trim(), text, StringComparison.OrdinalIgnoreCase)
             || string.Equals(new string(label.SkipWhile(c => !char.IsLetterOrDigit(c)).ToArray()).Trim(), text, StringComparison.OrdinalIgnoreCase);
 
@@ -273,11 +274,11 @@ namespace ChestLink.Example
         {
             var toggle = Active<Button>().FirstOrDefault(b => b.gameObject.name.EndsWith("FilterCategory"));
             if (toggle == null) { _out.WriteLine("No category button"); return; }
-            toggle.OnPointerClick(new PointerEventData { button = PointerEventData.InputButton.Left });
+            Press(toggle);
             Frames(1);
             var option = Active<Button>().FirstOrDefault(b => b.gameObject.name.EndsWith("FilterCategory_" + index));
             if (option == null) { _out.WriteLine("No category " + index); return; }
-            option.OnPointerClick(new PointerEventData { button = PointerEventData.InputButton.Left });
+            Press(option);
         }
 
         // The combined grid's slots as shown: visible slot elements outside the vanilla grids, top row first.

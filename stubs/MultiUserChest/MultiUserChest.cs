@@ -28,12 +28,12 @@ namespace MultiUserChest
         // Owner: takes one of the item out and sends it to the requester to eat (nothing when it is gone).
         internal static void RPC_RequestItemConsume(Container chest, long sender, ZPackage package)
         {
-            int id = package.ReadInt(); var from = package.ReadVector2i(); var wanted = Items.Read(package);
+            int id = package.ReadInt(); var from = package.ReadVector2i(); var wanted = Shared.Request.ReadItem(package);
             var inventory = chest.GetInventory(); var item = inventory.GetItemAt(from.x, from.y);
             ItemDrop.ItemData one = null;
             if (chest.m_nview.IsOwner() && item != null && wanted != null && item.m_shared.m_name == wanted.m_shared.m_name)
             { one = item.Clone(); one.m_stack = 1; inventory.RemoveItem(item, 1); }
-            var reply = new ZPackage(); reply.Write(id); Items.Write(reply, one);
+            var reply = new ZPackage(); reply.Write(id); Shared.Request.WriteItem(reply, one);
             chest.m_nview.InvokeRPC(sender, Patches.ContainerPatch.ItemConsumeResponseRPC, reply);
         }
     }
@@ -71,7 +71,7 @@ namespace MultiUserChest
             int id = package.ReadInt();
             if (!Packages.Remove(id, out var request)) return;
             Shared.InventoryPreview.RemovePackage(request);
-            InventoryHandler.RPC_RequestItemConsumeResponse(new RequestConsumeResponse { item = Items.Read(package) });
+            InventoryHandler.RPC_RequestItemConsumeResponse(new RequestConsumeResponse { item = Shared.Request.ReadItem(package) });
         }
     }
 
@@ -108,26 +108,6 @@ namespace MultiUserChest
         }
     }
 
-    // An item on the wire: a one-slot inventory saved into the package.
-    static class Items
-    {
-        internal static void Write(ZPackage package, ItemDrop.ItemData item)
-        {
-            package.Write(item != null);
-            if (item == null) return;
-            var holder = new Inventory("MultiUserChest item", null, 1, 1);
-            var copy = item.Clone(); copy.m_gridPos = Vector2i.zero;
-            holder.GetAllItems().Add(copy);
-            holder.Save(package);
-        }
-        internal static ItemDrop.ItemData Read(ZPackage package)
-        {
-            if (!package.ReadBool()) return null;
-            var holder = new Inventory("MultiUserChest item", null, 1, 1);
-            holder.Load(package);
-            return holder.GetAllItems().Count > 0 ? holder.GetAllItems()[0] : null;
-        }
-    }
 }
 
 namespace MultiUserChest.Patches
@@ -156,7 +136,7 @@ namespace MultiUserChest.Patches
             if (request is not RequestConsume consume) { Shared.Patches.GamePatches.InvokeRPC(netView, rpc, request); return; }
             PackageHandler.Add(consume);
             var package = new ZPackage();
-            package.Write(consume.RequestID); package.Write(consume.From); Items.Write(package, consume.Item);
+            package.Write(consume.RequestID); package.Write(consume.From); Shared.Request.WriteItem(package, consume.Item);
             netView.InvokeRPC(rpc, package);
         }
     }

@@ -32,13 +32,7 @@ public static class ContainerHandler
         bool accepted = Accepts(chest, id);
         if (accepted && item != null)
         {
-            var inventory = chest.GetInventory();
-            if (target.x >= 0 && target.y >= 0)
-            {
-                inventory.AddItem(item, item.m_stack, target.x, target.y);
-            }
-
-            if (item.m_stack > 0 && !inventory.AddItem(item))
+            if (!Request.Store(chest.GetInventory(), item, target))
             {
                 returned.Add(item);
             }
@@ -66,21 +60,11 @@ public static class ContainerHandler
         bool accepted = Accepts(chest, id) && Matches(item, wanted);
         if (accepted)
         {
-            var removed = item.Clone();
-            removed.m_stack = System.Math.Min(amount, item.m_stack);
-            inventory.RemoveItem(item, removed.m_stack);
-            returned.Add(removed);
-            if (switchItem != null)
+            returned.Add(TakeOut(inventory, item, amount));
+            var freed = inventory.GetItemAt(from.x, from.y) == null ? from : new Vector2i(-1, -1);
+            if (switchItem != null && !Request.Store(inventory, switchItem, freed))
             {
-                if (inventory.GetItemAt(from.x, from.y) == null)
-                {
-                    inventory.AddItem(switchItem, switchItem.m_stack, from.x, from.y);
-                }
-
-                if (switchItem.m_stack > 0 && !inventory.AddItem(switchItem))
-                {
-                    returned.Add(switchItem);
-                }
+                returned.Add(switchItem);
             }
         }
         else if (switchItem != null)
@@ -136,13 +120,18 @@ public static class ContainerHandler
         bool accepted = Accepts(chest, id) && Matches(item, wanted);
         if (accepted)
         {
-            var one = item.Clone();
-            one.m_stack = 1;
-            inventory.RemoveItem(item, 1);
-            returned.Add(one);
+            returned.Add(TakeOut(inventory, item, 1));
         }
 
         Reply(chest, sender, id, accepted, returned);
+    }
+
+    private static ItemDrop.ItemData TakeOut(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        var taken = item.Clone();
+        taken.m_stack = System.Math.Min(amount, item.m_stack);
+        inventory.RemoveItem(item, taken.m_stack);
+        return taken;
     }
 
     private static bool Accepts(Container chest, int id)

@@ -33,7 +33,7 @@ public abstract class Request
     // Applies the owner's reply on the requester's side.
     internal abstract void ApplyResponse(bool accepted, List<ItemDrop.ItemData> items);
 
-    internal static void WriteItem(ZPackage package, ItemDrop.ItemData item)
+    public static void WriteItem(ZPackage package, ItemDrop.ItemData item)
     {
         package.Write(item != null);
         if (item == null)
@@ -49,7 +49,7 @@ public abstract class Request
         holder.Save(package);
     }
 
-    internal static ItemDrop.ItemData ReadItem(ZPackage package)
+    public static ItemDrop.ItemData ReadItem(ZPackage package)
     {
         if (!package.ReadBool())
         {
@@ -61,7 +61,18 @@ public abstract class Request
         return holder.GetAllItems().Count > 0 ? holder.GetAllItems()[0] : null;
     }
 
-    // Puts the item into the inventory, at the slot when it fits there, and drops what does not fit.
+    // Puts the item into the inventory, at the slot as far as it fits there, the rest anywhere; false when some is left in the item.
+    internal static bool Store(Inventory inventory, ItemDrop.ItemData item, Vector2i slot)
+    {
+        if (slot.x >= 0 && slot.y >= 0)
+        {
+            inventory.AddItem(item, item.m_stack, slot.x, slot.y);
+        }
+
+        return item.m_stack <= 0 || inventory.AddItem(item);
+    }
+
+    // Puts the item into the requester's inventory, at the slot when it fits there, and drops what does not fit.
     protected void Place(ItemDrop.ItemData item, Vector2i slot)
     {
         if (item == null || item.m_stack <= 0)
@@ -69,12 +80,7 @@ public abstract class Request
             return;
         }
 
-        if (slot.x >= 0 && slot.y >= 0 && this.Inventory.AddItem(item, item.m_stack, slot.x, slot.y) && item.m_stack <= 0)
-        {
-            return;
-        }
-
-        if (item.m_stack > 0 && !this.Inventory.AddItem(item))
+        if (!Store(this.Inventory, item, slot))
         {
             InventoryHandler.DropItem(this.Inventory, item, item.m_stack);
         }
