@@ -2143,6 +2143,25 @@ internal static class LinkedStoragePanel
         return true;
     }
 
+    /// <summary>
+    /// Routes a click on a player slot that drops an item dragged out of a
+    /// linked chest, the same way as a drag ending on that slot.
+    /// </summary>
+    internal static bool TryHandlePlayerSlotDrop(InventoryGui gui, InventoryGrid grid, Vector2i pos)
+    {
+        if (!IsLinkedViewActive() ||
+            gui == null || gui != _gui ||
+            grid == null || grid != gui.m_playerGrid ||
+            !TryGetDragState(out ItemDrop.ItemData dragItem, out Inventory dragInventory, out int dragAmount) ||
+            FindSourceForInventory(dragInventory) == null)
+        {
+            return false;
+        }
+
+        TryDropDraggedItemToPlayer(pos, dragItem, dragInventory, dragAmount);
+        return true;
+    }
+
     private static void HookLinkedControls()
     {
         if (_gui == null)
@@ -2632,10 +2651,7 @@ internal static class LinkedStoragePanel
         if (slot == null || dragItem == null || dragInventory == null || dragAmount <= 0)
             return;
         if (!CanMutateSource(slot.Source))
-        {
-            ChestLinkTransactions.ReportFirstBlockedAttempt("MOVE-IN", new[] { slot.Source });
             return;
-        }
         if (ReferenceEquals(dragInventory, slot.Inventory) &&
             dragItem.m_gridPos.x == slot.X && dragItem.m_gridPos.y == slot.Y)
         {

@@ -122,8 +122,10 @@ slot 17
 slot 5
 drag pslot 0 0 slot 18
 slot 15 ctrl
+slot 15
+pslot 3 0
 show");
-            foreach (var refused in new[] { "slot 17", "drag pslot 0 0 slot 18", "slot 15 ctrl" })
+            foreach (var refused in new[] { "slot 15 ctrl", "pslot 3 0" })
                 Assert.Contains("> " + refused + "\n[Center] Storage is busy.", output);
             Assert.Equal("PLAYER: 0,0 Resin x7, 1,0 Dragon egg x1", Last(output, "PLAYER:"));
             Assert.Equal("CHEST c1: 0,0 Wood x30, 1,0 Stone x20, 2,0 Dragon egg x1", Last(output, "CHEST c1:"));

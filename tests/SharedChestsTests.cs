@@ -16,12 +16,13 @@ namespace ChestLink.Tests
         {
             using var run = new HostRun(Debug);
             run.Play(House);
-            var output = run.Play("slot 5 ctrl\npslot 0 0 ctrl\nslot 15 right\nslot 16 right");
-            Assert.Equal(4, output.Split('\n').Count(l => l.Contains("[Shared] backend=ChestLink.SharedChests elapsed=")));
+            var output = run.Play("slot 5 ctrl\npslot 0 0 ctrl\nslot 15 right\nslot 16 right\nslot 15\npslot 5 3");
+            Assert.Equal(5, output.Split('\n').Count(l => l.Contains("[Shared] backend=ChestLink.SharedChests elapsed=")));
             var player = run.Host.Player.GetInventory();
             Assert.Equal(30, player.CountItems("$item_wood"));
             Assert.Equal(5, run.Host.Chests["c1"].GetInventory().CountItems("$item_stone"));
             Assert.Equal(19, Count(run, "$item_raspberries"));
+            Assert.Equal(19, player.CountItems("$item_raspberries"));
             Assert.Contains(run.Host.Player.m_foods, f => f.m_shared.m_name == "$item_raspberries");
             Assert.True(run.Host.Player.IsItemEquiped(player.GetAllItems().Single(i => i.m_shared.m_name == "$item_hammer")));
             Assert.Equal(30, Count(run, "$item_wood"));

@@ -22,6 +22,13 @@ internal static class InventoryGuiLinkedQuickMovePatch
             return false;
         }
 
+        // A click on a player slot that drops an item taken from a linked
+        // chest goes the same way as a drag ending there.
+        if (LinkedStoragePanel.TryHandlePlayerSlotDrop(__instance, grid, pos))
+        {
+            return false;
+        }
+
         // QuickMove preserves vanilla Ctrl/Shift modifier handling while a
         // chest is open. QuickStack is handled by its own explicit UI button
         // so empty shift/control space cannot accidentally submit stored items.
