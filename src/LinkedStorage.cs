@@ -2406,6 +2406,16 @@ internal static class LinkedStoragePanel
             return networkResult;
         }
 
+        // Preserve native equipment semantics: neither swapped item stays equipped.
+        Player player = Player.m_localPlayer;
+        if (player != null)
+        {
+            player.RemoveEquipAction(sourceItem);
+            player.RemoveEquipAction(targetItem);
+            player.UnequipItem(sourceItem, false);
+            player.UnequipItem(targetItem, false);
+        }
+
         var sourcePosition = sourceItem.m_gridPos;
         bool result = InventoryTransaction.TrySwap(
             sourceInventory,
@@ -2605,6 +2615,9 @@ internal static class LinkedStoragePanel
             SharedTransfers.Use(slot.Source.Container, item);
             return;
         }
+
+        if (!CanMutateSource(slot.Source))
+            return;
 
         // Use the item from its owning chest inventory with native UseItem behavior.
         Player.m_localPlayer.UseItem(slot.Inventory, item, true);

@@ -82,6 +82,8 @@ chest locked piece_chest_wood 5 2 -2 0.1 -2");
             var output = run.Play("open c1");
             Assert.Equal(new[] { "c1", "c2" }, Linked(run, output));
             Assert.Contains("Anchor container rejected by discovery: private chest", run.Play("close\nopen priv"));
+            // A chest that refuses the player starts no session behind the inventory.
+            Assert.Contains("BUTTONS: ☆ ITEM | ☆ SLOT\n", run.Play("close\nopen locked\nopen\nshow"));
         }
 
         [Fact]

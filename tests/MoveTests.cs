@@ -80,6 +80,10 @@ show");
             var output = run.Play("slot 17 right\nslot 18 right\nshow");
             Assert.Equal("PLAYER: 0,0 Resin x7, 1,0 Hammer x1 | equipped: Hammer x1", Last(output, "PLAYER:"));
             Assert.Equal("CHEST c2: 0,0 Wood x10, 1,0 Flint x5, 3,0 Blueberries x3", Last(output, "CHEST c2:"));
+            // Swapped into a chest, the hammer is no longer equipped.
+            output = run.Play("drag slot 5 pslot 1 0\nshow");
+            Assert.Equal("PLAYER: 0,0 Resin x7, 1,0 Wood x30", Last(output, "PLAYER:"));
+            Assert.Equal("CHEST c1: 0,0 Hammer x1, 1,0 Stone x20", Last(output, "CHEST c1:"));
             before["$item_blueberries"]--;
             Assert.Equal(before, Totals(run));
         }
@@ -101,7 +105,7 @@ show");
         public void QuestItemsStayAndAHeldChestRefusesMoves()
         {
             using var run = new HostRun();
-            run.Play(House.Replace("open c1", "put c1 DragonEgg 1\nput player DragonEgg 1"));
+            run.Play(House.Replace("open c1", "put c1 DragonEgg 1\nput player DragonEgg 1\nput c2 Blueberries 4"));
             // Recovery evidence left for c2 (as the coordinator writes it) holds that chest in the next session.
             var c2 = run.Host.Chests["c2"].m_nview.GetZDO().m_uid;
             var folder = Path.Combine(run.ConfigDir, "ChestLink-transactions", "424242");
@@ -122,6 +126,7 @@ slot 17
 slot 5
 drag pslot 0 0 slot 18
 slot 15 ctrl
+slot 17 right
 slot 15
 pslot 3 0
 show");
@@ -129,7 +134,7 @@ show");
                 Assert.Contains("> " + refused + "\n[Center] Storage is busy.", output);
             Assert.Equal("PLAYER: 0,0 Resin x7, 1,0 Dragon egg x1", Last(output, "PLAYER:"));
             Assert.Equal("CHEST c1: 0,0 Wood x30, 1,0 Stone x20, 2,0 Dragon egg x1", Last(output, "CHEST c1:"));
-            Assert.Equal("CHEST c2: 0,0 Wood x10, 1,0 Flint x5", Last(output, "CHEST c2:"));
+            Assert.Equal("CHEST c2: 0,0 Wood x10, 1,0 Flint x5, 2,0 Blueberries x4", Last(output, "CHEST c2:"));
             Assert.Equal(before, Totals(run));
         }
     }

@@ -224,7 +224,7 @@ namespace ChestLink.Networking
         {
             if (Closed.ContainsKey(id)) { Deny(requester, id, "Transaction already finished"); return; }
             if (Reservations.TryGetValue(id, out var existing)) { if (existing.Requester != requester) return; if (existing.Granted) SendGrant(existing); else foreach (var peer in existing.Participants) SendLock(existing, peer); return; }
-            if (string.IsNullOrEmpty(id) || !id.StartsWith(requester + ":", StringComparison.Ordinal) || id.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || chests.Count == 0 || chests.Select(x => x.Id).Distinct().Count() != chests.Count || operation.Length > 40) { Deny(requester, id, "Invalid request"); return; }
+            if (string.IsNullOrEmpty(id) || !id.StartsWith(requester + ":", StringComparison.Ordinal) || id.Replace(':', '_').IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || chests.Count == 0 || chests.Select(x => x.Id).Distinct().Count() != chests.Count || operation.Length > 40) { Deny(requester, id, "Invalid request"); return; }
             var participants = ReadyPeers(); participants.Add(Local); participants.Add(requester);
             foreach (var chest in chests)
             {

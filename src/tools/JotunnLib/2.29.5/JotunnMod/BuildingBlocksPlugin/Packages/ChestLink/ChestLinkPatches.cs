@@ -45,6 +45,13 @@ internal static class ContainerInteractPatch
             return;
         }
 
+        // Interact also returns true when the ward or the chest's access refuses the player.
+        if ((__instance.m_checkGuardStone && !PrivateArea.CheckAccess(__instance.transform.position, 0f, false, false))
+            || !__instance.CheckAccess(Player.m_localPlayer.GetPlayerID()))
+        {
+            return;
+        }
+
         // Build and discover storage only after Valheim has accepted opening.
         StorageSessionManager.Begin(__instance);
     }
