@@ -30,6 +30,29 @@ namespace ChestLink.Tests
         }
 
         [Fact]
+        public void UsingFromAChestKeepsWhatIsEquippedAndTakesNoMaterials()
+        {
+            using var run = new HostRun(Debug);
+            run.Play(House.Replace("open c1", "put player ArrowWood 50\nput c1 ArrowWood 20\nopen c1"));
+            run.Play("pslot 1 0 right\nslot 6 right\nslot 5 right");
+            var arrows = run.Host.Player.GetInventory().GetAllItems().Single(i => i.m_shared.m_name == "$item_arrow_wood");
+            Assert.Equal(70, arrows.m_stack);
+            Assert.True(run.Host.Player.IsItemEquiped(arrows));
+            Assert.Equal(30, run.Host.Chests["c1"].GetInventory().CountItems("$item_wood"));
+        }
+
+        [Fact]
+        public void DropOutsideFromAChestAnotherPeerOwnsIsRefused()
+        {
+            using var run = new HostRun(Debug);
+            run.Play(House);
+            run.Host.Chests["c2"].m_nview.GetZDO().SetOwner(777);
+            run.Play("slot 15\ndropoutside");
+            Assert.Empty(UnityEngine.Object.FindObjectsByType<ItemDrop>(UnityEngine.FindObjectsSortMode.None));
+            Assert.Equal(20, run.Host.Chests["c2"].GetInventory().CountItems("$item_raspberries"));
+        }
+
+        [Fact]
         public void WhatTheReplyCannotPlaceIsDroppedBesideThePlayer()
         {
             using var run = new HostRun(Debug);

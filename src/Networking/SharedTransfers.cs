@@ -60,7 +60,7 @@ internal static class SharedTransfers {
  internal static bool Use(Container chest,ItemDrop.ItemData item)
  {
   var p=Player.m_localPlayer; if(p==null||item==null||!Ready(chest))return false;
-  if(item.m_shared.m_itemType!=ItemDrop.ItemData.ItemType.Consumable){
+  if(item.IsEquipable()){
    if(!p.GetInventory().CanAddItem(item,item.m_stack)){Show("Make room in your inventory first.");return false;}
    string id=ChestLink.Storage.NetworkInventoryCommit.Identity(item); if(!Move(chest,chest.GetInventory(),p.GetInventory(),item,item.m_stack,new Vector2i(-1,-1)))return false;
    ChestLinkPlugin.Instance.StartCoroutine(EquipAfter(p,id));return true;
@@ -88,7 +88,7 @@ internal static class SharedTransfers {
  }
  static IEnumerator EquipAfter(Player actor,string identity){
   while(waiting&&actor==Player.m_localPlayer)yield return null; if(actor!=Player.m_localPlayer)yield break;
-  var received=actor.GetInventory().GetAllItems().FirstOrDefault(x=>ChestLink.Storage.NetworkInventoryCommit.Identity(x)==identity); if(received!=null)actor.UseItem(actor.GetInventory(),received,true);
+  var received=actor.GetInventory().GetAllItems().FirstOrDefault(x=>!actor.IsItemEquiped(x)&&ChestLink.Storage.NetworkInventoryCommit.Identity(x)==identity); if(received!=null)actor.UseItem(actor.GetInventory(),received,true);
  }
  internal static void ReturnUnused(ItemDrop.ItemData item){
   if(item==null||Player.m_localPlayer==null)return;
@@ -102,7 +102,7 @@ static class LinkedDropSourcePatch {
  [HarmonyPriority(Priority.First)]
  static bool Prefix(InventoryGui __instance,out Container __state){
   __state=__instance.m_currentContainer; var source=ChestLink.Storage.StorageSessionManager.Current?.Sources?.FirstOrDefault(x=>x.Inventory==__instance.m_dragInventory); if(source==null)return true;
-  if(ChestLinkTransactions.TryGetBlockingLock(source.Container,out _))return false;
+  if(ChestLinkTransactions.TryGetBlockingLock(source.Container,out _)||(!Compatibility.MultiUserChestCompat.Installed&&Compatibility.MultiUserChestCompat.IsMultiplayerSession()&&!Compatibility.MultiUserChestCompat.IsLocalOwner(source.Container)))return false;
   __instance.m_currentContainer=source.Container;return true; }
  [HarmonyPriority(Priority.Last)]
  static void Postfix(InventoryGui __instance,Container __state)=>__instance.m_currentContainer=__state;
