@@ -11,9 +11,9 @@ using ChestLink.Storage;
 namespace ChestLink
 {
     [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("com.maxsch.valheim.MultiUserChest", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(MultiUserChestCompat.PluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
-    [BepInPlugin("com.chestlinkmod.valheim.chestlink", "ChestLink", "1.0.0")]
+    [BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
     public sealed class ChestLinkPlugin : BaseUnityPlugin
     {
         internal const string MucIgnoreZdoKey = "MUC_Ignore";
@@ -31,7 +31,7 @@ namespace ChestLink
             ChestLinkTransactions.Initialize();
             ItemClassificationExporter.Initialize();
             SharedChests.Log.Init(Log);
-            _harmony = new Harmony("com.chestlinkmod.valheim.chestlink");
+            _harmony = new Harmony(MyPluginInfo.PLUGIN_GUID);
             _harmony.PatchAll();
             Log.LogInfo($"ChestLink 1.0.0 loaded. owner-request backend={SharedTransfers.Backend}; bulk coordinator=TransactionsV9; build=release-1.0.0.");
         }

@@ -6,21 +6,21 @@ internal static class SharedTransfers {
  internal static string DiagnosticState(){var p=Player.m_localPlayer; string pkg=Compatibility.MultiUserChestCompat.Installed?"external-MUC":SharedChests.PackageHandler.PendingSummary(); string blocks=""; if(!Compatibility.MultiUserChestCompat.Installed&&p!=null){var b=SharedChests.InventoryBlock.Get(p.GetInventory()); blocks=$" consumeBlocked={b.BlockConsume} allBlocked={b.BlockAllSlots} slots=[{string.Join(",",b.BlockedSlots.Select(x=>x.Key+":"+x.Value))}]";} return $"backend={Backend} waiting={waiting} bulkBusy={ChestLinkTransactions.IsLocalSortBusy} playerBlocked={p!=null&&Blocked(p.GetInventory())} pending=[{pkg}]{blocks}";}
  internal static bool Busy=>waiting||HasPendingWork(Player.m_localPlayer!=null?new[]{Player.m_localPlayer.GetInventory()}:new Inventory[0]);
 
- static Type T(string name){var full=$"{Backend}.{name}"; return Types.TryGetValue(full,out var t)?t:Types[full]=AccessTools.TypeByName(full)??throw new InvalidOperationException("Unsupported chest backend: "+full);}
- internal static object Call(string type,string method,params object[] args)=>T(type).GetMethods(BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static).Single(x=>x.Name==method&&!x.IsGenericMethod&&x.GetParameters().Length==args.Length).Invoke(null,args);
- static object New(string type,params object[] args)=>Activator.CreateInstance(T(type),args);
+ static Type BackendType(string name){var full=$"{Backend}.{name}"; return Types.TryGetValue(full,out var t)?t:Types[full]=AccessTools.TypeByName(full)??throw new InvalidOperationException("Unsupported chest backend: "+full);}
+ internal static object Call(string type,string method,params object[] args)=>BackendType(type).GetMethods(BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static).Single(x=>x.Name==method&&!x.IsGenericMethod&&x.GetParameters().Length==args.Length).Invoke(null,args);
+ static object New(string type,params object[] args)=>Activator.CreateInstance(BackendType(type),args);
  static object Block(Inventory inv)=>Call("InventoryBlock","Get",inv);
- static bool Blocked(Inventory inv)=>(bool)T("InventoryBlock").GetMethod("IsAnySlotBlocked").Invoke(Block(inv),null);
+ static bool Blocked(Inventory inv)=>(bool)BackendType("InventoryBlock").GetMethod("IsAnySlotBlocked").Invoke(Block(inv),null);
  internal static bool HasPendingWork(IEnumerable<Inventory> inventories)
  {
   if(Compatibility.MultiUserChestCompat.Installed && !Compatibility.MultiUserChestCompat.Compatible) return true;
   foreach(var inv in inventories.Where(x=>x!=null))
   {
    if(Blocked(inv)) return true;
-   var prevs=T("InventoryPreview").GetField("PackageChanges").GetValue(null); var args=new object[]{inv,null};
-   if((bool)prevs.GetType().GetMethod("TryGetValue").Invoke(prevs,args) && args[1] is IEnumerable items)
+   var changes=BackendType("InventoryPreview").GetField("PackageChanges").GetValue(null); var args=new object[]{inv,null};
+   if((bool)changes.GetType().GetMethod("TryGetValue").Invoke(changes,args) && args[1] is IEnumerable items)
    {
-    var packages=(System.Collections.IDictionary)T("PackageHandler").GetField("Packages",BindingFlags.Static|BindingFlags.NonPublic).GetValue(null);
+    var packages=(System.Collections.IDictionary)BackendType("PackageHandler").GetField("Packages",BindingFlags.Static|BindingFlags.NonPublic).GetValue(null);
     foreach(var p in items) { int id=(int)p.GetType().GetProperty("RequestID").GetValue(p); if(packages.Contains(id)) return true; }
    }
   }
@@ -33,7 +33,7 @@ internal static class SharedTransfers {
   if(Compatibility.MultiUserChestCompat.Installed && !Compatibility.MultiUserChestCompat.Compatible) { Show("Incompatible MultiUserChest version."); return false; }
   if(waiting||ChestLinkTransactions.IsLocalSortBusy||ChestLinkTransactions.TryGetBlockingLock(chest,out _)||HasPendingWork(new[]{chest.GetInventory(),Player.m_localPlayer.GetInventory()}))
   {
-   if(Time.realtimeSinceStartup>=nextBlockedLog){nextBlockedLog=Time.realtimeSinceStartup+5f;ChestLinkTransactions.TryGetBlockingLock(chest,out var lk);ChestLinkPlugin.Log.LogWarning(string.Format("[Shared] blocked chest={0} owner={1} lock={2} {3}",chest.m_nview.GetZDO().m_uid,chest.m_nview.GetZDO().GetOwner(),lk?.TransactionId??"none",DiagnosticState()));}
+   if(Time.realtimeSinceStartup>=nextBlockedLog){nextBlockedLog=Time.realtimeSinceStartup+5f;ChestLinkTransactions.TryGetBlockingLock(chest,out var blockingLock);ChestLinkPlugin.Log.LogWarning(string.Format("[Shared] blocked chest={0} owner={1} lock={2} {3}",chest.m_nview.GetZDO().m_uid,chest.m_nview.GetZDO().GetOwner(),blockingLock?.TransactionId??"none",DiagnosticState()));}
    Show("Finishing previous action…"); return false;
   }
   return chest.CheckAccess(Player.m_localPlayer.GetPlayerID())&&ChestLink.SharedChests.ChestState.Refresh(chest,"linked-request");
@@ -56,7 +56,7 @@ internal static class SharedTransfers {
    ChestLinkPlugin.Instance.StartCoroutine(Observe(chest,player)); return true;
   } catch(Exception e) { waiting=false;ChestLinkPlugin.Log.LogError("[Shared] dispatch failed: "+e);Show("Transfer interrupted. Storage temporarily locked.");return false; }
  }
- static string Rpc(string name)=>(string)T("Patches.ContainerPatch").GetField(name).GetRawConstantValue();
+ static string Rpc(string name)=>(string)BackendType("Patches.ContainerPatch").GetField(name).GetRawConstantValue();
  internal static bool Use(Container chest,ItemDrop.ItemData item)
  {
   var p=Player.m_localPlayer; if(p==null||item==null||!Ready(chest))return false;
@@ -67,7 +67,7 @@ internal static class SharedTransfers {
   }
   if(!p.CanConsumeItem(item,false))return false;
   waiting=true; try { var req=New("RequestConsume",item);
-   if(Compatibility.MultiUserChestCompat.Installed)T("InventoryBlock").GetProperty("BlockConsume").SetValue(Block(p.GetInventory()),true);
+   if(Compatibility.MultiUserChestCompat.Installed)BackendType("InventoryBlock").GetProperty("BlockConsume").SetValue(Block(p.GetInventory()),true);
    Call("Patches.GamePatches","InvokeRPC",chest.m_nview,Rpc("ItemConsumeRPC"),req);ChestLinkPlugin.Instance.StartCoroutine(Observe(chest,p.GetInventory()));return true;
   } catch(Exception e){waiting=false;ChestLinkPlugin.Log.LogError("[Shared] use dispatch failed: "+e);return false;}
  }
