@@ -149,8 +149,8 @@ internal static class LinkedStoragePanel
         ApplyRuntimeScreenClamp();
         HandleGlobalMouseWheel();
 
-        bool inactive = Time.unscaledTimeAsDouble - _lastModelRefreshTime >= 0.25;
-        if (inactive)
+        bool modelDue = Time.unscaledTimeAsDouble - _lastModelRefreshTime >= 0.25;
+        if (modelDue)
         {
             foreach (StorageSource source in Sources)
                 if (source.Container != null && source.Container.m_nview != null
@@ -404,8 +404,7 @@ internal static class LinkedStoragePanel
         }
 
         // Extend the panel down to the physical screen's 40 px safe edge.
-        float panelBottomTopLocal = physicalBottomLocal.y;
-        float panelBottomPadded = Mathf.Min(panelBottom, panelBottomTopLocal);
+        float panelBottomPadded = Mathf.Min(panelBottom, physicalBottomLocal.y);
         SetParentLocalRect(panelSource, paddedLeft, paddedRight, panelTopLocal, panelBottomPadded);
 
         _panelBackground = null;
@@ -453,18 +452,18 @@ internal static class LinkedStoragePanel
         // Safe bottom margin lifts the scroll viewport away from the panel bottom.
         float safeBottomMargin = 44f * physicalUnitsPerPixelY;
 
-        float topMargin = GetLinkedHeaderBottomLocal(panelSource, localUnitsPerPixelY);
-        float legacySlotsTop = topMargin - 8f * localUnitsPerPixelY;
+        float headerBottomLocal = GetLinkedHeaderBottomLocal(panelSource, localUnitsPerPixelY);
+        float legacySlotsTop = headerBottomLocal - 8f * localUnitsPerPixelY;
 
-        float filterBarBottomLocal = CreateFilterBar(container, panelSource, legacySlotsTop);
+        float slotsTopLocal = CreateFilterBar(container, panelSource, legacySlotsTop);
 
-        float rearMask = Mathf.Max(0f, panelSource.rect.yMax - filterBarBottomLocal);
+        float topInset = Mathf.Max(0f, panelSource.rect.yMax - slotsTopLocal);
 
         _scrollRoot.anchorMin = Vector2.zero;
         _scrollRoot.anchorMax = Vector2.one;
         _scrollRoot.pivot = new Vector2(0.5f, 0.5f);
         _scrollRoot.offsetMin = new Vector2(scrollbarWidth, safeBottomMargin);
-        _scrollRoot.offsetMax = new Vector2(-scrollbarWidth, -rearMask);
+        _scrollRoot.offsetMax = new Vector2(-scrollbarWidth, -topInset);
         _scrollRoot.localScale = Vector3.one;
 
         GameObject viewportObject = new(
@@ -565,8 +564,7 @@ internal static class LinkedStoragePanel
             _filterSortButton.onClick.AddListener(PlayerInventoryTools.SortLinkedStorage);
         }
 
-        float localUnitsPerPixelY = GetLocalUnitsPerScreenPixelY(storageRoot, camera);
-        CreateFilterCategoryPopup(storageRoot, filterRect, localUnitsPerPixelY);
+        CreateFilterCategoryPopup(storageRoot, filterRect, GetLocalUnitsPerScreenPixelY(storageRoot, camera));
         UpdateFilterUi();
 
         float slotsTopPx = filterBottomPx - slotsGapPx;
@@ -788,8 +786,7 @@ internal static class LinkedStoragePanel
             UnityEngine.Object.Destroy(root);
             return null;
         }
-        RectTransform labelRect = label.transform as RectTransform;
-        StretchToParent(labelRect);
+        StretchToParent(label.transform as RectTransform);
         if (_gui != null && _gui.m_containerName != null)
         {
             label.font = _gui.m_containerName.font;
@@ -1281,7 +1278,7 @@ internal static class LinkedStoragePanel
             return null;
 
         Image[] images = vanillaContainer.GetComponentsInChildren<Image>(true);
-        Image preferredByName = vanillaContainer.GetComponent<Image>();
+        Image containerImage = vanillaContainer.GetComponent<Image>();
         float containerArea = GetWorldArea(vanillaContainer);
         Image best = null;
         float bestScore = float.MinValue;
@@ -1344,7 +1341,7 @@ internal static class LinkedStoragePanel
                 score += 50000f;
             }
 
-            if (image == preferredByName)
+            if (image == containerImage)
                 score -= 180000f;
 
             if (score > bestScore)
@@ -1354,7 +1351,7 @@ internal static class LinkedStoragePanel
             }
         }
 
-        return best != null ? best : preferredByName;
+        return best != null ? best : containerImage;
     }
 
     private static float GetWorldArea(RectTransform rect)
@@ -1590,8 +1587,8 @@ internal static class LinkedStoragePanel
             return;
         }
 
-        float roundedScrollY = Input.mouseScrollDelta.y;
-        if (Mathf.Abs(roundedScrollY) < 0.01f)
+        float scrollDeltaY = Input.mouseScrollDelta.y;
+        if (Mathf.Abs(scrollDeltaY) < 0.01f)
             return;
 
         Canvas canvas = _panelRect.GetComponentInParent<Canvas>();
@@ -1622,7 +1619,7 @@ internal static class LinkedStoragePanel
 
         _scroll.StopMovement();
         _scroll.verticalNormalizedPosition = Mathf.Clamp01(
-            _scroll.verticalNormalizedPosition + roundedScrollY * normalizedStep);
+            _scroll.verticalNormalizedPosition + scrollDeltaY * normalizedStep);
 
         UpdateVisibleSlots(true);
     }
@@ -1714,11 +1711,11 @@ internal static class LinkedStoragePanel
         // Keep the scroll viewport anchored relative to the corrected physical panel bottom.
         if (_scrollRoot != null)
         {
-            float localUnitsPerPixel = Mathf.Max(
+            float pixelsPerLocalUnit = Mathf.Max(
                 0.001f,
                 Mathf.Abs(_panelRect.lossyScale.y));
 
-            float safeBottomMargin = 44f / localUnitsPerPixel;
+            float safeBottomMargin = 44f / pixelsPerLocalUnit;
 
             Vector2 scrollOffsetMin = _scrollRoot.offsetMin;
             if (Mathf.Abs(scrollOffsetMin.y - safeBottomMargin) > 0.01f)
@@ -1779,7 +1776,7 @@ internal static class LinkedStoragePanel
         Slots.Clear();
         SlotSourceIndices.Clear();
         Sources.Clear();
-        int startIndex = 0;
+        int linearIndex = 0;
 
         foreach (StorageSource source in session.Sources)
         {
@@ -1802,9 +1799,9 @@ internal static class LinkedStoragePanel
             {
                 for (int x = 0; x < width; x++)
                 {
-                    AllSlots.Add(new PhysicalSlotRef(source, inventory, x, y, startIndex, inventory.GetItemAt(x, y)));
+                    AllSlots.Add(new PhysicalSlotRef(source, inventory, x, y, linearIndex, inventory.GetItemAt(x, y)));
                     AllSlotSourceIndices.Add(sourceIndex);
-                    startIndex++;
+                    linearIndex++;
                 }
             }
         }
@@ -1967,9 +1964,9 @@ internal static class LinkedStoragePanel
             int pooledRow = i / _columns;
             int pooledColumn = i % _columns;
             int logicalRow = firstVisibleRow + pooledRow;
-            int computedIndex = logicalRow * _columns + pooledColumn;
+            int logicalIndex = logicalRow * _columns + pooledColumn;
 
-            if (computedIndex < 0 || computedIndex >= Slots.Count)
+            if (logicalIndex < 0 || logicalIndex >= Slots.Count)
             {
                 pooled.Root.SetActive(false);
                 pooled.LogicalIndex = -1;
@@ -1984,9 +1981,9 @@ internal static class LinkedStoragePanel
             pooled.Rect.anchoredPosition = new Vector2(
                 leftSlotPadding + pooledColumn * _pitch,
                 -logicalRow * _pitch);
-            pooled.LogicalIndex = computedIndex;
+            pooled.LogicalIndex = logicalIndex;
 
-            BindSlot(pooled, computedIndex);
+            BindSlot(pooled, logicalIndex);
         }
     }
 
@@ -2642,8 +2639,7 @@ internal static class LinkedStoragePanel
             return true;
         }
 
-        string reason;
-        if (!CanRouteTransfer(dragInventory, slot.Inventory, out reason))
+        if (!CanRouteTransfer(dragInventory, slot.Inventory, out _))
             return false;
 
         if (targetItem == null)
@@ -2687,20 +2683,20 @@ internal static class LinkedStoragePanel
             }
 
             StorageSource transactionSource = FindSourceForInventory(dragInventory);
-            System.Collections.Generic.List<StorageSource> sourceRoot =
+            System.Collections.Generic.List<StorageSource> involvedSources =
                 new System.Collections.Generic.List<StorageSource>();
             if (transactionSource != null)
-                sourceRoot.Add(transactionSource);
-            // Pass one root per involved chest.
-            if (slot.Source != null && !sourceRoot.Contains(slot.Source))
-                sourceRoot.Add(slot.Source);
+                involvedSources.Add(transactionSource);
+            // Pass one source per involved chest.
+            if (slot.Source != null && !involvedSources.Contains(slot.Source))
+                involvedSources.Add(slot.Source);
             Vector2i sourcePos = dragItem.m_gridPos;
             ItemDrop.ItemData expectedSource = dragItem.Clone();
             ItemDrop.ItemData expectedTarget = slot.Inventory.GetItemAt(slot.X, slot.Y);
             ItemDrop.ItemData expectedTargetClone = expectedTarget != null ? expectedTarget.Clone() : null;
             int requestedAmount = dragAmount;
             bool accepted = ChestLinkTransactions.BeginMutation(
-                sourceRoot,
+                involvedSources,
                 transactionSource != null ? "MOVE-CHEST" : "MOVE-IN",
                 delegate()
                 {
@@ -2989,7 +2985,7 @@ internal static class LinkedStoragePanel
             return;
         }
 
-        int movedAny = 0;
+        int movedSources = 0;
         int skipped = 0;
         foreach (StorageSource destination in Sources)
         {
@@ -3007,13 +3003,13 @@ internal static class LinkedStoragePanel
             }
 
             StorageTransfer.StackAll(destination.Inventory, source);
-            movedAny++;
+            movedSources++;
         }
 
         if (Settings.DebugLogging.Value)
         {
             ChestLinkPlugin.Log.LogInfo(
-                $"Linked Place Stacks requested across {movedAny} chest(s); " +
+                $"Linked Place Stacks requested across {movedSources} chest(s); " +
                 $"skipped {skipped} unsafe source(s); multiplayer=" +
                 $"{(ChestLink.Compatibility.MultiUserChestCompat.IsMultiplayerSession() ? "yes" : "no")}.");
         }
@@ -3030,8 +3026,7 @@ internal static class LinkedStoragePanel
             return ChestLinkTransactions.IsCurrentCommitChest(source.Container);
         if (ChestLinkTransactions.IsCurrentCommitChest(source.Container))
             return true;
-        ChestLinkTransactions.LockInfo blockedLock;
-        if (ChestLinkTransactions.TryGetBlockingLock(source.Container, out blockedLock))
+        if (ChestLinkTransactions.TryGetBlockingLock(source.Container, out _))
             return false;
 
         if (!ChestLink.Compatibility.MultiUserChestCompat.IsMultiplayerSession())

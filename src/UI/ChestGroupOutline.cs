@@ -44,25 +44,25 @@ internal sealed class ChestGroupOutline : MaskableGraphic
         List<EdgeRun> runs = BuildRuns(ownCells);
 
         float gapScale = Mathf.Max(1f, Mathf.Min(_gapX, _gapY));
-        float outerWidth = Mathf.Clamp(gapScale * 0.14f, 0.7f, 1.15f);
+        float edgeMargin = Mathf.Clamp(gapScale * 0.14f, 0.7f, 1.15f);
         float mainWidth = Mathf.Clamp(_thickness * 0.9f, 1f, gapScale * 0.34f);
-        float innerWidth = Mathf.Clamp(mainWidth + 0.7f, mainWidth, gapScale * 0.46f);
-        float shadowWidth = Mathf.Clamp(mainWidth * 0.46f, 0.55f, mainWidth);
-        float centerInset = outerWidth * 0.5f + innerWidth * 0.5f;
+        float outerWidth = Mathf.Clamp(mainWidth + 0.7f, mainWidth, gapScale * 0.46f);
+        float innerWidth = Mathf.Clamp(mainWidth * 0.46f, 0.55f, mainWidth);
+        float centerInset = edgeMargin * 0.5f + outerWidth * 0.5f;
         float cornerRadius = Mathf.Clamp(gapScale * 0.25f, 1.05f, 1.7f);
 
         Color outerColor = Color.Lerp(color, new Color(0.035f, 0.028f, 0.022f, color.a), 0.58f);
         outerColor.a = Mathf.Clamp01(color.a * 0.96f);
-        Color innerColor = color;
-        Color shadowColor = Color.Lerp(color, Color.white, 0.14f);
-        shadowColor.a = Mathf.Clamp01(color.a * 0.9f);
+        Color mainColor = color;
+        Color innerColor = Color.Lerp(color, Color.white, 0.14f);
+        innerColor.a = Mathf.Clamp01(color.a * 0.9f);
 
         Rect bounds = rectTransform.rect;
         foreach (EdgeRun run in runs)
-            DrawRun(vh, run, ownCells, bounds, centerInset, cornerRadius, innerWidth, mainWidth, shadowWidth, outerColor, innerColor, shadowColor);
+            DrawRun(vh, run, ownCells, bounds, centerInset, cornerRadius, outerWidth, mainWidth, innerWidth, outerColor, mainColor, innerColor);
 
-        DrawConcaveChamfers(vh, ownCells, bounds, centerInset, innerWidth, mainWidth, shadowWidth, outerColor, innerColor, shadowColor);
-        DrawConvexCorners(vh, ownCells, bounds, centerInset, cornerRadius, innerWidth, mainWidth, shadowWidth, outerColor, innerColor, shadowColor);
+        DrawConcaveChamfers(vh, ownCells, bounds, centerInset, outerWidth, mainWidth, innerWidth, outerColor, mainColor, innerColor);
+        DrawConvexCorners(vh, ownCells, bounds, centerInset, cornerRadius, outerWidth, mainWidth, innerWidth, outerColor, mainColor, innerColor);
     }
 
     private List<EdgeRun> BuildRuns(HashSet<long> ownCells)

@@ -123,20 +123,18 @@ namespace ChestLink.UI
                 EnsureControls(gui);
             }
 
-            bool playerVisible = showControls;
-
             if (_controlsRoot != null)
             {
-                _controlsRoot.SetActive(playerVisible);
+                _controlsRoot.SetActive(showControls);
 
                 RectTransform controlsRootRect = _controlsRoot.transform as RectTransform;
-                if (playerVisible && controlsRootRect != null)
+                if (showControls && controlsRootRect != null)
                 {
                     PositionControlGroups(gui, controlsRootRect, gui.m_playerGrid.m_gridRoot);
                 }
             }
 
-            if (!playerVisible)
+            if (!showControls)
             {
                 return;
             }
@@ -168,9 +166,9 @@ namespace ChestLink.UI
 
             if (_sortButton != null)
             {
-                bool canSortLinked = !linked && StorageSorter.CanSortCurrentSession();
-                _sortButton.gameObject.SetActive(canSortLinked);
-                _sortButton.interactable = canSortLinked;
+                bool canSort = !linked && StorageSorter.CanSortCurrentSession();
+                _sortButton.gameObject.SetActive(canSort);
+                _sortButton.interactable = canSort;
             }
 
             UpdateButtonVisuals(linked);
@@ -838,7 +836,7 @@ namespace ChestLink.UI
                         float semanticWidth = semanticRight - semanticLeft;
                         float semanticGridWidth = Mathf.Max(1f, gridRight - gridLeft);
 
-                        bool planarContainer =
+                        bool fitsAroundGrid =
                             semanticWidth >= semanticGridWidth * 0.90f &&
                             semanticWidth <= semanticGridWidth * 1.25f &&
                             semanticLeft <= gridLeft + 20f &&
@@ -846,7 +844,7 @@ namespace ChestLink.UI
                             semanticTop >= gridTop - 30f &&
                             semanticTop <= gridTop + 120f;
 
-                        if (planarContainer)
+                        if (fitsAroundGrid)
                         {
                             candidatesText = "semantic:Player='" + GetTransformPath(semanticCandidate) + "'";
                             return semanticCandidate;
@@ -887,8 +885,7 @@ namespace ChestLink.UI
                     }
 
                     // Never allow this control group to become a recursive ancestor of itself.
-                    string rectNameForFilter = rect.name ?? "";
-                    if (rectNameForFilter.IndexOf("ChestLink", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if ((rect.name ?? "").IndexOf("ChestLink", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         continue;
                     }
@@ -931,11 +928,11 @@ namespace ChestLink.UI
                         continue;
                     }
 
-                    float rectAspect = (width * height) / (gridWidth * gridHeight);
+                    float areaRatio = (width * height) / (gridWidth * gridHeight);
 
                     bool plausibleArea =
-                        rectAspect >= 1.01f &&
-                        rectAspect <= 3.50f &&
+                        areaRatio >= 1.01f &&
+                        areaRatio <= 3.50f &&
                         width <= gridWidth * 2.20f &&
                         height <= gridHeight * 2.60f;
 
@@ -953,7 +950,7 @@ namespace ChestLink.UI
                         Mathf.Abs(widthGrowth - 24f) +
                         Mathf.Abs(heightGrowth - 48f) * 0.75f +
                         Mathf.Abs(topGrowth - 24f) * 0.50f +
-                        rectAspect * 6f;
+                        areaRatio * 6f;
 
                     string reason = "graphic";
                     if (name.Contains("player") || name.Contains("inventory"))
@@ -1005,14 +1002,14 @@ namespace ChestLink.UI
                         {
                             float width = right - left;
                             float height = top - bottom;
-                            float rectAspect = (width * height) / (gridWidth * gridHeight);
+                            float areaRatio = (width * height) / (gridWidth * gridHeight);
 
                             if (left <= gridLeft + 3f &&
                                 right >= gridRight - 3f &&
                                 bottom <= gridBottom + 3f &&
                                 top >= gridTop - 3f &&
-                                rectAspect >= 1.01f &&
-                                rectAspect <= 3.50f)
+                                areaRatio >= 1.01f &&
+                                areaRatio <= 3.50f)
                             {
                                 bestOuter = new PlayerPanelCandidate
                                 {
@@ -2510,11 +2507,9 @@ namespace ChestLink.UI
             inventory = DragInventoryField.GetValue(_gui) as Inventory;
 
             object rawAmount = DragAmountField.GetValue(_gui);
-            int boxedAmount;
             if (rawAmount is int)
             {
-                boxedAmount = (int)rawAmount;
-                amount = boxedAmount;
+                amount = (int)rawAmount;
             }
 
             return dragGo != null &&

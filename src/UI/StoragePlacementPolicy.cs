@@ -83,7 +83,7 @@ namespace ChestLink.UI
         internal static ItemOrderProfile GetOrderProfile(ItemDrop.ItemData item)
         {
             var category = StorageSorter.CategorizeForFilter(item);
-            var key = GetStableKey(item);
+            var stableKey = GetStableKey(item);
             var classificationKey = GetClassificationKey(item);
             TryGetExactProfile(item, out var exact);
             bool hasCompatibleExact = exact != null &&
@@ -104,7 +104,7 @@ namespace ChestLink.UI
                 FamilyRank = family,
                 ProgressionTier = tier,
                 OrderWithinTier = orderWithinTier,
-                StableKey = key
+                StableKey = stableKey
             };
         }
 

@@ -154,7 +154,7 @@ namespace ChestLink.UI
                 ChestLinkPlugin.Log.LogInfo(
                     "Physical sort completed: " + plannedStacks.Count + " legal stack(s), " +
                     copiedSources.Count + " chest(s), mode=shared-placement-policy, " +
-                    "order=" + string.Join(",", categoryOrder.ToArray()) + ".");
+                    "order=" + string.Join(",", categoryOrder) + ".");
             }
             ShowMessage("Storage sorted.");
             return true;
@@ -261,7 +261,7 @@ namespace ChestLink.UI
 
         private static List<List<ItemDrop.ItemData>> BuildSharedPlacementPlan(List<StorageSource> sources, List<PlannedStack> stacks)
         {
-            List<List<ItemDrop.ItemData>> tentativePlan = CreateEmptyPlan(sources.Count);
+            List<List<ItemDrop.ItemData>> plan = CreateEmptyPlan(sources.Count);
             int[] capacities = new int[sources.Count];
             for (int index = 0; index < sources.Count; index++)
             {
@@ -271,17 +271,17 @@ namespace ChestLink.UI
 
             foreach (PlannedStack stack in stacks)
             {
-                int chestIndex = StoragePlacementPolicy.FindPlannedDestination(tentativePlan, capacities, stack.Item);
+                int chestIndex = StoragePlacementPolicy.FindPlannedDestination(plan, capacities, stack.Item);
 
                 if (chestIndex < 0)
                 {
                     throw new InvalidOperationException("Shared storage placement plan ran out of capacity.");
                 }
 
-                tentativePlan[chestIndex].Add(stack.Item.Clone());
+                plan[chestIndex].Add(stack.Item.Clone());
             }
 
-            return tentativePlan;
+            return plan;
         }
 
         private static List<List<ItemDrop.ItemData>> CreateEmptyPlan(int count)
@@ -357,7 +357,7 @@ namespace ChestLink.UI
                 string name = sources[index] != null && !string.IsNullOrEmpty(sources[index].DisplayName) ? sources[index].DisplayName : "chest";
                 ChestLinkPlugin.Log.LogInfo("  SORT " + (index + 1).ToString("00") + " '" + name + "' stacks=" + plan[index].Count + "/" +
                     (GetCurrentInventory(sources[index]).GetWidth() * GetCurrentInventory(sources[index]).GetHeight()) + " categories=" +
-                    (categories.Count == 0 ? "empty" : string.Join("+", new List<string>(categories).ToArray())) + ".");
+                    (categories.Count == 0 ? "empty" : string.Join("+", categories)) + ".");
             }
         }
 
@@ -710,14 +710,14 @@ namespace ChestLink.UI
                         continue;
                     }
 
-                    int split = line.IndexOf('=');
-                    if (split <= 0 || split >= line.Length - 1)
+                    int separatorIndex = line.IndexOf('=');
+                    if (separatorIndex <= 0 || separatorIndex >= line.Length - 1)
                     {
                         continue;
                     }
 
-                    string key = NormalizeKey(line.Substring(0, split));
-                    string category = CanonicalizeCategory(line.Substring(split + 1));
+                    string key = NormalizeKey(line.Substring(0, separatorIndex));
+                    string category = CanonicalizeCategory(line.Substring(separatorIndex + 1));
                     if (key.Length > 0 && category.Length > 0)
                     {
                         parsed[key] = category;
