@@ -38,14 +38,14 @@ namespace ChestLink.Networking
             internal bool Granted, Finished, Applied;
             internal float Started, LastSend;
             internal Player Actor;
-            internal string PlayerBefore;
+            internal string PlayerBeforeHash;
             internal byte[] PlayerBeforeBytes;
         }
         internal static bool IsLocalSortBusy => pending != null;
-        internal static bool IsExecutingDistributedSort => executing.Length != 0;
-        internal static bool IsExecutingChestMutation => executing.Length != 0;
+        internal static bool IsExecutingDistributedSort => executingTransactionId.Length != 0;
+        internal static bool IsExecutingChestMutation => executingTransactionId.Length != 0;
         internal static bool IsPublishing => publishing;
-        private static string executing = "";
+        private static string executingTransactionId = "";
         private static CustomRPC rpc;
         private readonly static Dictionary<string, Reservation> Reservations = new();
         private readonly static Dictionary<ZDOID, LockInfo> Locks = new();
@@ -55,7 +55,7 @@ namespace ChestLink.Networking
         private readonly static HashSet<ZDOID> RecoveryHolds = new();
         private static Pending pending;
         private static bool publishing;
-        private static long session;
+        private static long sessionPeer;
         private static float lastHello;
         private static string recoveryPath;
         private static ZNet sessionNet;
@@ -93,7 +93,7 @@ namespace ChestLink.Networking
             if (MultiUserChestCompat.HasPendingWork(unique.Select(x => x.Inventory).Concat(new[] { Player.m_localPlayer.GetInventory() }))) { Show("Finishing previous action…"); return false; }
             var p = new Pending { Id = Local + ":" + System.Guid.NewGuid().ToString("N"), Operation = operation, Sources = unique, Actor = Player.m_localPlayer,
                 Started = Time.realtimeSinceStartup, PlayerBeforeBytes = NetworkInventoryCommit.Serialize(Player.m_localPlayer.GetInventory()) };
-            p.PlayerBefore = NetworkInventoryCommit.Hash(p.PlayerBeforeBytes);
+            p.PlayerBeforeHash = NetworkInventoryCommit.Hash(p.PlayerBeforeBytes);
             pending = p;
             ChestLinkPlugin.Instance.StartCoroutine(Run(p, commit, afterCommit));
             return true;
@@ -114,14 +114,14 @@ namespace ChestLink.Networking
             if (pending != p) yield break;
             if (p.Finished || StorageSessionManager.Current == null || p.Sources.Any(x => View(x.Container) == null || !View(x.Container).IsOwner())) { AbortLocal(p, "Ownership handoff cancelled or timed out"); yield break; }
             var player = Player.m_localPlayer;
-            if (player == null || player != p.Actor || p.Sources.Any(x => !CanParticipateInDistributedSort(x)) || p.PlayerBefore != NetworkInventoryCommit.Hash(NetworkInventoryCommit.Serialize(player.GetInventory()))) { AbortLocal(p, "Player inventory changed while preparing; retry the action"); yield break; }
+            if (player == null || player != p.Actor || p.Sources.Any(x => !CanParticipateInDistributedSort(x)) || p.PlayerBeforeHash != NetworkInventoryCommit.Hash(NetworkInventoryCommit.Serialize(player.GetInventory()))) { AbortLocal(p, "Player inventory changed while preparing; retry the action"); yield break; }
 
             string error = null;
             try
             {
                 foreach (var snapshot in p.Baseline) Apply(snapshot, true);
                 foreach (var source in p.Sources) { LockInfo held; if (!Locks.TryGetValue(Id(source.Container), out held) || held.TransactionId != p.Id) throw new InvalidOperationException("Reservation was lost before commit"); }
-                executing = p.Id;
+                executingTransactionId = p.Id;
                 using (var scope = new NetworkInventoryCommit(p.Sources.Select(x => x.Inventory).Concat(new[] { player.GetInventory() }), p.Id))
                 {
                     var playerAmountBefore = NetworkInventoryCommit.Items(player.GetInventory()).Sum(x => x.m_stack);
@@ -129,7 +129,7 @@ namespace ChestLink.Networking
                     ChestLinkPlugin.Log.LogInfo($"[TX] COMMIT-BEGIN tx={p.Id} op={p.Operation} executor={Local} playerBefore={playerAmountBefore} chestBefore={chestAmountBefore}");
                     if (!commit()) throw new InvalidOperationException("Requested move no longer valid");
                     scope.Validate(p.Operation);
-                    if ((p.Operation == "SORT" || p.Operation == "MOVE-CHEST") && NetworkInventoryCommit.Hash(NetworkInventoryCommit.Serialize(player.GetInventory())) != p.PlayerBefore)
+                    if ((p.Operation == "SORT" || p.Operation == "MOVE-CHEST") && NetworkInventoryCommit.Hash(NetworkInventoryCommit.Serialize(player.GetInventory())) != p.PlayerBeforeHash)
                         throw new InvalidOperationException("Chest-only operation changed player inventory");
                     p.Result = p.Sources.Select(x => Capture(x.Container)).ToList();
                     ChestLinkPlugin.Log.LogInfo($"[TX] COMMIT-VALIDATED tx={p.Id} playerAfter={NetworkInventoryCommit.Items(player.GetInventory()).Sum(x => x.m_stack)} chestAfter={p.Sources.Sum(x => NetworkInventoryCommit.Items(x.Inventory).Sum(item => item.m_stack))}");
@@ -137,7 +137,7 @@ namespace ChestLink.Networking
                     scope.Accept(); p.Applied = true; Publish(p.Result, p.Id);
                 }
             } catch (Exception ex) { error = ex.Message; ChestLinkPlugin.Log.LogError("[TX] COMMIT tx=" + p.Id + " " + ex); }
-            finally { executing = ""; }
+            finally { executingTransactionId = ""; }
             if (!p.Applied) { AbortLocal(p, error ?? "Commit rejected"); yield break; }
             if (error != null) Show("Transfer interrupted. Storage temporarily locked.");
             SendResult(p);
@@ -194,7 +194,7 @@ namespace ChestLink.Networking
             if (peer == Local || IsServer && peer == Server) Handle(Local, new ZPackage(pkg.GetArray()));
             else if (peer != 0 && rpc != null) rpc.SendPackage(peer, pkg);
         }
-        private static ZPackage Packet(Message type, string id) { var p = new ZPackage(); p.Write((int)type); p.Write(id); return p; }
+        private static ZPackage Packet(Message type, string id) { var pkg = new ZPackage(); pkg.Write((int)type); pkg.Write(id); return pkg; }
 
         private static void Handle(long sender, ZPackage pkg)
         {
@@ -211,7 +211,7 @@ namespace ChestLink.Networking
                     case Message.Grant: if (fromServer && pending != null && pending.Id == id && !pending.Finished && !pending.Granted) { pending.Baseline = ReadSnapshots(pkg); pending.Granted = true; } break;
                     case Message.Result: if (IsServer) Result(sender, id, ReadSnapshots(pkg)); break;
                     case Message.Complete: if (fromServer) Complete(id, pkg.ReadString(), ReadSnapshots(pkg)); break;
-                    case Message.Abort: if (IsServer && Reservations.TryGetValue(id, out var ab) && ab.Requester == sender && ab.Result == null) Close(ab, pkg.ReadString(), null); break;
+                    case Message.Abort: if (IsServer && Reservations.TryGetValue(id, out var reservation) && reservation.Requester == sender && reservation.Result == null) Close(reservation, pkg.ReadString(), null); break;
                     case Message.Deny: if (fromServer && pending != null && pending.Id == id && !pending.Applied) { pending.Error = pkg.ReadString(); pending.Finished = true; } break;
                     case Message.Handoff: if (fromServer) Handoff(id, pkg.ReadLong(), ReadSnapshots(pkg)); break;
                     case Message.Hello: if (IsServer) foreach (var r in Reservations.Values.ToList()) SendLock(r, sender); break;
@@ -372,7 +372,7 @@ namespace ChestLink.Networking
         {
             var c = Find(s.Id); if (c == null) { if (owned) throw new InvalidOperationException("Chest unloaded"); return; }
             if (owned && !View(c).IsOwner()) throw new InvalidOperationException("Lost chest ownership");
-            var inv = c.GetInventory(); var pkg = new ZPackage(s.Bytes); var probe = new Inventory("ChestLink snapshot", null, s.Width, s.Height); probe.Load(pkg);
+            var inv = c.GetInventory(); var probe = new Inventory("ChestLink snapshot", null, s.Width, s.Height); probe.Load(new ZPackage(s.Bytes));
             if (!Equal(NetworkInventoryCommit.Serialize(probe), s.Bytes)) throw new InvalidOperationException("Inventory snapshot did not round-trip; missing or changed item prefab");
             var items = NetworkInventoryCommit.Items(inv); items.Clear(); items.AddRange(NetworkInventoryCommit.Items(probe).Select(x => x.Clone())); inv.UpdateTotalWeight();
         }
@@ -389,7 +389,7 @@ namespace ChestLink.Networking
         internal static bool IsCurrentCommitChest(Container c)
         {
             LockInfo info;
-            return executing.Length != 0 && c != null && Locks.TryGetValue(Id(c), out info) && info.TransactionId == executing;
+            return executingTransactionId.Length != 0 && c != null && Locks.TryGetValue(Id(c), out info) && info.TransactionId == executingTransactionId;
         }
 
         internal static bool TryGetBlockingLock(Container c, out LockInfo info)
@@ -401,7 +401,7 @@ namespace ChestLink.Networking
             if (RecoveryHolds.Contains(id) || MirrorPending(id)) { info = new LockInfo { TransactionId = "recovery", Operation = "synchronization" }; return true; }
             return false;
         }
-        internal static bool BlockInventory(Inventory inventory)
+        internal static bool IsInventoryBlocked(Inventory inventory)
         {
             if (NetworkInventoryCommit.Active && NetworkInventoryCommit.Current.Contains(inventory)) return false;
             foreach (var id in Locks.Keys.Concat(RecoveryHolds).Concat(Mirrors.Keys).Distinct().ToList())
@@ -411,8 +411,8 @@ namespace ChestLink.Networking
             }
             return false;
         }
-        internal static bool BlockContainerIO(Container c) => !publishing && c != null && (Locks.ContainsKey(Id(c)) || RecoveryHolds.Contains(Id(c)) || MirrorPending(Id(c)));
-        internal static bool BlockChest(ZDOID id) => Locks.ContainsKey(id) || RecoveryHolds.Contains(id) || MirrorPending(id);
+        internal static bool IsContainerIOBlocked(Container c) => !publishing && c != null && (Locks.ContainsKey(Id(c)) || RecoveryHolds.Contains(Id(c)) || MirrorPending(Id(c)));
+        internal static bool IsChestBlocked(ZDOID id) => Locks.ContainsKey(id) || RecoveryHolds.Contains(id) || MirrorPending(id);
         private static bool MirrorPending(ZDOID id)
         {
             Snapshot s; if (!Mirrors.TryGetValue(id, out s)) return false;
@@ -435,7 +435,7 @@ namespace ChestLink.Networking
         }
         internal static bool ShouldFreezeLinkedView(IList<StorageSource> sources)
         {
-            return sources != null && sources.Any(x => x != null && BlockContainerIO(x.Container));
+            return sources != null && sources.Any(x => x != null && IsContainerIOBlocked(x.Container));
         }
 
         private static IEnumerator Tick()
@@ -459,7 +459,7 @@ namespace ChestLink.Networking
         internal static bool EnsureSession()
         {
             long peer = Local;
-            if (session != peer || sessionNet != ZNet.instance) { session = peer; sessionNet = ZNet.instance; Reservations.Clear(); Locks.Clear(); Closed.Clear(); LockReplies.Clear(); Mirrors.Clear(); RecoveryHolds.Clear(); pending = null; executing = ""; lastHello = -10f; recoveryPath = null; nextSessionWarning = 0f; }
+            if (sessionPeer != peer || sessionNet != ZNet.instance) { sessionPeer = peer; sessionNet = ZNet.instance; Reservations.Clear(); Locks.Clear(); Closed.Clear(); LockReplies.Clear(); Mirrors.Clear(); RecoveryHolds.Clear(); pending = null; executingTransactionId = ""; lastHello = -10f; recoveryPath = null; nextSessionWarning = 0f; }
             if (recoveryPath != null) return true;
             if (peer == 0 || ZNet.instance == null || ZNet.instance.GetWorld() == null) return false;
             var directory = Path.Combine(Paths.ConfigPath, "ChestLink-transactions", ZNet.instance.GetWorldUID().ToString());
@@ -487,8 +487,7 @@ namespace ChestLink.Networking
         {
             if (!EnsureSession()) throw new InvalidOperationException("World/recovery initialization not ready; shared request not started");
             if (chest == null) throw new InvalidOperationException("Shared request has no source container");
-            var before = new List<Snapshot> { Capture(chest) };
-            SaveEvidence(id, "SHARED-OWNER-REQUEST", before, null, requester ? Player.m_localPlayer?.GetInventory() : null);
+            SaveEvidence(id, "SHARED-OWNER-REQUEST", new List<Snapshot> { Capture(chest) }, null, requester ? Player.m_localPlayer?.GetInventory() : null);
         }
 
         internal static void SharedReplyEvidence(string id, byte[] response)
@@ -553,14 +552,14 @@ namespace ChestLink.Networking
         { var z = ZDOMan.instance?.GetZDO(id); var v = z != null && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(z) : null; return v != null ? v.GetComponentInChildren<Container>() : null; }
         private static bool Equal(byte[] a, byte[] b) => a != null && b != null && a.SequenceEqual(b);
         private static bool SameSnapshots(List<Snapshot> a, List<Snapshot> b) => a.Count == b.Count && a.All(x => b.Any(y => x.Id == y.Id && Equal(x.Bytes, y.Bytes)));
-        private static void WriteSnapshots(ZPackage p, List<Snapshot> snapshots)
+        private static void WriteSnapshots(ZPackage pkg, List<Snapshot> snapshots)
         {
-            p.Write(snapshots.Count); foreach (var s in snapshots) { p.Write(s.Id); p.Write(s.Owner); p.Write(s.Width); p.Write(s.Height); p.Write(Convert.ToBase64String(s.Bytes)); }
+            pkg.Write(snapshots.Count); foreach (var s in snapshots) { pkg.Write(s.Id); pkg.Write(s.Owner); pkg.Write(s.Width); pkg.Write(s.Height); pkg.Write(Convert.ToBase64String(s.Bytes)); }
         }
-        private static List<Snapshot> ReadSnapshots(ZPackage p)
+        private static List<Snapshot> ReadSnapshots(ZPackage pkg)
         {
-            var count = p.ReadInt(); if (count < 0 || count > 512) throw new InvalidDataException("Chest count outside limit"); var list = new List<Snapshot>(); int total = 0;
-            for (int i = 0; i < count; i++) { var s = new Snapshot { Id = p.ReadZDOID(), Owner = p.ReadLong(), Width = p.ReadInt(), Height = p.ReadInt() }; var text = p.ReadString(); total = checked(total + text.Length); if (total > 16 * 1024 * 1024 || s.Width <= 0 || s.Height <= 0 || s.Width > 256 || s.Height > 256) throw new InvalidDataException("Snapshot outside limits"); s.Bytes = Convert.FromBase64String(text); list.Add(s); }
+            var count = pkg.ReadInt(); if (count < 0 || count > 512) throw new InvalidDataException("Chest count outside limit"); var list = new List<Snapshot>(); int total = 0;
+            for (int i = 0; i < count; i++) { var s = new Snapshot { Id = pkg.ReadZDOID(), Owner = pkg.ReadLong(), Width = pkg.ReadInt(), Height = pkg.ReadInt() }; var text = pkg.ReadString(); total = checked(total + text.Length); if (total > 16 * 1024 * 1024 || s.Width <= 0 || s.Height <= 0 || s.Width > 256 || s.Height > 256) throw new InvalidDataException("Snapshot outside limits"); s.Bytes = Convert.FromBase64String(text); list.Add(s); }
             return list;
         }
         private static void Show(string message)

@@ -136,7 +136,7 @@ public static class ContainerHandler
 
     private static bool Accepts(Container chest, int id)
     {
-        if (!chest.m_nview.IsOwner() || ChestLinkTransactions.BlockChest(chest.m_nview.GetZDO().m_uid))
+        if (!chest.m_nview.IsOwner() || ChestLinkTransactions.IsChestBlocked(chest.m_nview.GetZDO().m_uid))
         {
             Log.Warning($"request {id} refused: chest is not owned here or is locked");
             return false;

@@ -134,8 +134,8 @@ namespace ChestLink.Storage
             var z = nview != null && nview.IsValid() ? nview.GetZDO() : null;
             if (z != null)
             {
-                if (z.GetBool("ChestLink_Exclude", false)) { reason = "ChestLink excluded"; return false; }
-                if (z.GetBool("MUC_Ignore", false)) { reason = "MUC_Ignore"; return false; }
+                if (z.GetBool(ChestLinkPlugin.ExcludeZdoKey, false)) { reason = "ChestLink excluded"; return false; }
+                if (z.GetBool(ChestLinkPlugin.MucIgnoreZdoKey, false)) { reason = "MUC_Ignore"; return false; }
             }
             // Neighbours must also pass the ward and container access checks.
             if (!isAnchor)
@@ -189,8 +189,7 @@ namespace ChestLink.Storage
 
             try
             {
-                object result = CheckAccessMethod.Invoke(container, new object[] { playerId });
-                return (result is bool value) && value;
+                return CheckAccessMethod.Invoke(container, new object[] { playerId }) is bool value && value;
             }
             catch (System.Exception ex)
             {
