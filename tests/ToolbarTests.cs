@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ChestLink.Tests
 {
-    // Issue 5: SORT, TAKE ALL, STORE, RESTOCK and the ITEM/SLOT favourites, through the mod's own buttons.
+    // SORT, TAKE ALL, STORE, RESTOCK and the ITEM/SLOT favourites, through the mod's own buttons.
     public class ToolbarTests
     {
         // One wooden chest standing alone (no building): the player panel carries SORT.
