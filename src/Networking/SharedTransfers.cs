@@ -69,7 +69,7 @@ internal static class SharedTransfers {
   waiting=true; try { var req=New("RequestConsume",item);
    if(Compatibility.MultiUserChestCompat.Installed)BackendType("InventoryBlock").GetProperty("BlockConsume").SetValue(Block(p.GetInventory()),true);
    Call("Patches.GamePatches","InvokeRPC",chest.m_nview,Rpc("ItemConsumeRPC"),req);ChestLinkPlugin.Instance.StartCoroutine(Observe(chest,p.GetInventory()));return true;
-  } catch(Exception e){waiting=false;ChestLinkPlugin.Log.LogError("[Shared] use dispatch failed: "+e);return false;}
+  } catch(Exception e){waiting=false;if(Compatibility.MultiUserChestCompat.Installed)BackendType("InventoryBlock").GetProperty("BlockConsume").SetValue(Block(p.GetInventory()),false);ChestLinkPlugin.Log.LogError("[Shared] use dispatch failed: "+e);return false;}
  }
  static IEnumerator Observe(Container chest,Inventory player)
  {
